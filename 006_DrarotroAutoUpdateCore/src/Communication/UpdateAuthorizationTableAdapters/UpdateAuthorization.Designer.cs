@@ -1,0 +1,5 @@
+namespace Drarotro.AutoUpdate.Core.Communication.UpdateAuthorizationTableAdapters {
+    public class UpdateAuthorization {
+        public UpdateAuthorization() {}
+    }
+}
