@@ -1,4 +1,3 @@
-using Drarotro.SqlRepair.Engine.Properties;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
