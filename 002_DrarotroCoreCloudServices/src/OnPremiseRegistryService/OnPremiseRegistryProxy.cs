@@ -53,6 +53,7 @@ namespace Drarotro.Core.CloudServices.OnPremiseRegistryService {
             "/GetServiceBusConnectionResponse")]
         GetServiceBusConnectionResponse GetServiceBusConnection(GetServiceBusConnectionRequest request);
         
+#if ONPREMISE_REGISTRY_UNUSED_OPERATIONS // nothing calls these; their messages are not in the source
         [System.ServiceModel.OperationContractAttribute(Action="http://schemas.clouddrarotro.com/servicemanagement/2012/09/IOnPremiseRegistryService" +
             "/AutoRegisterOnPremiseInstance", ReplyAction="http://schemas.clouddrarotro.com/servicemanagement/2012/09/IOnPremiseRegistryService" +
             "/AutoRegisterOnPremiseInstanceResponse")]
@@ -93,6 +94,7 @@ namespace Drarotro.Core.CloudServices.OnPremiseRegistryService {
             "/GetOnPremiseLocationRegistryStateV2Response")]
         GetOnPremiseLocationRegistryStateResponseV2 GetOnPremiseLocationRegistryStateV2(GetOnPremiseLocationRegistryStateRequestV2 request);
         
+#endif
         [System.ServiceModel.OperationContractAttribute(Action="http://schemas.clouddrarotro.com/servicemanagement/2012/09/IOnPremiseRegistryService" +
             "/GetOnPremiseInstanceId", ReplyAction="http://schemas.clouddrarotro.com/servicemanagement/2012/09/IOnPremiseRegistryService" +
             "/GetOnPremiseInstanceIdResponse")]

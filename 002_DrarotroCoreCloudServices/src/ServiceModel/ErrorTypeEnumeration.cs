@@ -12,6 +12,8 @@ namespace Drarotro.Core.CloudServices.ServiceModel
         FaultException = 1,
         UnhandledFaultException = 2,
         CommunicationException = 3,
-        SecurityException = 4
+        SecurityException = 4,
+        ServiceFault = FaultException,
+        ServiceFaultConnectionFaulted = UnhandledFaultException
     }
 }
