@@ -8,6 +8,9 @@ namespace Drarotro.SqlRepair.Engine
         /// </summary>
         Yes=0,
         No=1,
-        Ask=2
+        Ask=2,
+        // The wizard's names for Yes and No.
+        Apply=Yes,
+        Skip=No
     }
 }

@@ -8,6 +8,10 @@ namespace Drarotro.SqlRepair.Engine
         /// </summary>
         SqlServerConfiguration,
         DatabaseConfiguration,
-        DatabaseFileConfiguration
+        DatabaseFileConfiguration,
+        // The wizard's names for the three members above.
+        SQLServer = SqlServerConfiguration,
+        Database = DatabaseConfiguration,
+        File = DatabaseFileConfiguration
     }
 }
