@@ -4,7 +4,17 @@ namespace Drarotro.AutoUpdate.Core.Communication
     {
         Unknown = 0,
         DownloadAndDeploy = 1,
-        Ignore = 2
+        Ignore = 2,
+        Radio = 3,
+        NotChoosed = Unknown,
+        NotSelected = Unknown,
+        NoChoice = Unknown,
+        Any = Unknown,
+        Accept = DownloadAndDeploy,
+        Install = DownloadAndDeploy,
+        PreApproved = DownloadAndDeploy,
+        UserRejected = Ignore,
+        NotInstall = Ignore
     }
 
     /// <summary>
@@ -23,6 +33,17 @@ namespace Drarotro.AutoUpdate.Core.Communication
         DownloadFailed,
         Error = -1,
         Halted = -2,
-        Warning = 8
+        Warning = 8,
+        Idle = 9,
+        Finished = 10,
+        Default = Unknown,
+        NoUpdateAvailable = NoUpdates,
+        UpdatesAvailable = WithUpdates,
+        Downloading = DownloadingUpdates,
+        DownloadingUpdate = DownloadingUpdates,
+        Deploying = InstallingUpdates,
+        DownloadError = DownloadFailed,
+        ShowError = Error,
+        ShowWarning = Warning
     }
 }

@@ -7,7 +7,9 @@ namespace Drarotro.AutoUpdate.Core.Communication
         Setup,
         CustomPackage,
         Announcement,
-        Requisit
+        Requisit,
+        Update = Setup,
+        Requisite = Requisit
     }
 
 

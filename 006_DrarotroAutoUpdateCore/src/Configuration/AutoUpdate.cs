@@ -4,7 +4,14 @@ namespace Drarotro.AutoUpdate.Core.Configuration
     {
         Automatic,
         AutomaticDownload,
-        Manual
+        Manual,
+        Full = Automatic,
+        Always = Automatic,
+        AutomaticUpdate = Automatic,
+        Auto = AutomaticDownload,
+        PreApproved = AutomaticDownload,
+        Announcement = AutomaticDownload,
+        OnDemand = Manual
     }
 
     /// <summary>
@@ -15,6 +22,13 @@ namespace Drarotro.AutoUpdate.Core.Configuration
     {
         Local,
         Rede,
-        Automatic
+        Automatic,
+        Ignore = 3,
+        DbServer = 4,
+        SingleUser = Local,
+        Client = Local,
+        Network = Rede,
+        Server = Rede,
+        AppServer = Rede
     }
 }

@@ -18,7 +18,7 @@ namespace Drarotro.AutoUpdate.Core.ServiceContracts
 
         public bool IsLastInstance { get; set; }
 
-        public AutoUpdate.Connector.InstallationState InstallState { get; set; }
+        public InstallationState InstallState { get; set; }
 
         public DateTime InstallBegin { get; set; }
 
@@ -73,7 +73,7 @@ namespace Drarotro.AutoUpdate.Core.ServiceContracts
             InstallError = string.Empty;
         }
 
-        public AutoUpdate.Connector.InstallationState InstallState { get; set; }
+        public InstallationState InstallState { get; set; }
 
         public string InstallStateDescription { get; set; }
 

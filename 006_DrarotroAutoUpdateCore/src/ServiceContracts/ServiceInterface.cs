@@ -32,7 +32,10 @@ namespace Drarotro.AutoUpdate.Core.ServiceContracts
     {
         Low,
         Medium,
-        High
+        High,
+        Verbose = Low,
+        Normal = Medium,
+        Error = High
     }
 
     public enum MessageTypeEnum
@@ -47,8 +50,14 @@ namespace Drarotro.AutoUpdate.Core.ServiceContracts
         InstallationForcedDueToModulesInUse,
         NoUpdates,
         NoDiskSpace,
-
-
+        Info = 10,
+        TotalSteps = InstallationBegin,
+        Step = NormalProgress,
+        InstallFailed = InstallError,
+        InstallSucceeded = InstallationComplete,
+        Reboot = InstallationCompleteReboot,
+        InstallBlockedAppsInUseForced = InstallationForcedDueToModulesInUse,
+        UpdateCancelledForNoDiskSpace = NoDiskSpace
     }
 
     /// <summary>
@@ -64,6 +73,12 @@ namespace Drarotro.AutoUpdate.Core.ServiceContracts
         CompletedSuccessReboot,
         AbortedDueToProcessesInUse,
         AbortedWarning,
-        NotStarted
+        NotStarted,
+        Begin = NotStarted,
+        InstallBegin = InProgress,
+        InstallCompletedWithSuccess = CompletedSuccess,
+        InstallCompletedWithErrors = CompletedError,
+        InstallCompletedWithReboot = CompletedSuccessReboot,
+        InstallCompletedWithBlock = AbortedDueToProcessesInUse
     }
 }
