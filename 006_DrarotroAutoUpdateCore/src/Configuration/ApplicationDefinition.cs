@@ -1,4 +1,3 @@
-using APLW = Drarotro.AutoUpdate.Connector;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.ComponentModel;

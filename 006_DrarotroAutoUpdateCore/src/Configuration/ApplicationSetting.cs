@@ -242,6 +242,16 @@ namespace Drarotro.AutoUpdate.Core.Configuration
     public class AutoUpdateConfiguration
     {
         /// <summary>
+        /// Lowest update severity accepted without the user's choice.
+        /// </summary>
+        public static class SeveritySetting
+        {
+            public const int ImportantOnly = 5;
+            public const int OptionalAndRecommended = 4;
+            public const int All = 1;
+        }
+
+        /// <summary>
         /// Registry values are read first because Path comes from there and the Configuration
         /// folder is created under it.
         /// </summary>
@@ -721,7 +731,7 @@ namespace Drarotro.AutoUpdate.Core.Configuration
                         this.ProxyConfig.Authentification,  
                         this.ProxyConfig.Domain,            
                         this.ProxyConfig.Login,             
-                        String.IsNullOrWhiteSpace(this.ProxyConfig.Password) ? String.Empty : Hesiod.DataModel.Cryptography.CryptographyService.Decrypt(this.ProxyConfig.Password)       
+                        String.IsNullOrWhiteSpace(this.ProxyConfig.Password) ? String.Empty : Hesiod.Core.Cryptography.CryptographyService.Decrypt(this.ProxyConfig.Password)       
                     };
 
                     object resultObject = Drarotro.Hesiod.Core.InstancingHelper.InvokeStaticOperation(ServicePath, "Drarotro.Eden.Broker.Readers", "Licensing", "GetParameters", args);

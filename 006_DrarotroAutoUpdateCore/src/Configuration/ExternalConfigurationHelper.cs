@@ -1,10 +1,8 @@
 using Microsoft.Win32;
-using Drarotro.AutoUpdate.Connector;
 using Drarotro.Hesiod.Core;
 using Drarotro.Hesiod.Core.Configuration;
 using Drarotro.Hesiod.Core.RecurrenceCalendar;
 using Drarotro.Hesiod.Core.Registry;
-using Drarotro.Hesiod.DataModel.Cryptography;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,7 +46,7 @@ namespace Drarotro.AutoUpdate.Core.Configuration
         [ComVisible(true)]
         public string EncryptString(string originalString)
         {
-            return Drarotro.Hesiod.DataModel.Cryptography.CryptographyService.Encrypt(originalString);
+            return Drarotro.Hesiod.Core.Cryptography.CryptographyService.Encrypt(originalString);
         }
 
         /// <summary>
@@ -59,7 +57,7 @@ namespace Drarotro.AutoUpdate.Core.Configuration
         [ComVisible(true)]
         public string DecryptString(string cryptedString)
         {
-            return Drarotro.Hesiod.DataModel.Cryptography.CryptographyService.Decrypt(cryptedString);
+            return Drarotro.Hesiod.Core.Cryptography.CryptographyService.Decrypt(cryptedString);
         }
 
         /// <summary>

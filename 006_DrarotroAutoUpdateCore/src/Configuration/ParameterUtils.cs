@@ -11,14 +11,10 @@ using Drarotro.Hesiod.Core.Registry;
 using Drarotro.Hesiod.Core.Configuration;
 using System.Text.RegularExpressions;
 using Drarotro.Hesiod.DataModel.Communication.Specific;
-using Drarotro.Hesiod.DataModel.Exceptions;
 using System.Data;
 using System.IO;
 using System.Drawing;
 using Drarotro.Hesiod.DataModel.Communication.Base;
-using Drarotro.AutoUpdate.Core.DrarotroWebLayer;
-using Drarotro.Hesiod.DataModel.CustomerManager;
-using Drarotro.Hesiod.DataModel.Update;
 using Drarotro.AutoUpdate.Core.Exceptions;
 
 namespace Drarotro.AutoUpdate.Core.Configuration

@@ -1,4 +1,3 @@
-using Drarotro.Hesiod.DataModel.Update;
 using System;
 
 namespace Drarotro.AutoUpdate.Core.Configuration

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using Drarotro.AutoUpdate.Core.Communication;
-using Drarotro.Hesiod.DataModel.Communication;
 using Drarotro.Hesiod.DataModel.Communication.Specific;
 
 namespace Drarotro.AutoUpdate.Core.ServiceContracts
