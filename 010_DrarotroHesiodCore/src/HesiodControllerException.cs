@@ -1,4 +1,3 @@
-using Drarotro.Hesiod.DataModel.EF6.Model;
 using System;
 
 namespace Drarotro.Hesiod.Core

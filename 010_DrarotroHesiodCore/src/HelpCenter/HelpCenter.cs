@@ -1,8 +1,6 @@
 using Drarotro.Hesiod.Core.Logging;
 using Drarotro.Hesiod.Core.Logging.Constants;
 using Drarotro.Hesiod.Core.Utils;
-using Drarotro.Hesiod.DataModel;
-using Drarotro.Hesiod.DataModel.Exceptions;
 using System;
 using System.Collections.Specialized;
 using System.Linq;

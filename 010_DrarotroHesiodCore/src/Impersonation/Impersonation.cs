@@ -109,7 +109,7 @@ namespace Drarotro.Hesiod.Core.Impersonation
             {
                 // Throws NullReferenceException if the key or the PathSetupN value is absent; the
                 // catch below turns that into an ImpersonationException.
-                string path = Registry.LocalMachine.OpenSubKey(svcPath + @"\WindowsService300").GetValue("PathSetupN").ToString();
+                string path = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(svcPath + @"\WindowsService300").GetValue("PathSetupN").ToString();
 
                 // Is remote?
                 bool LocalAccess = !(path.Substring(0, 2).Equals(@"\\"));
@@ -492,7 +492,7 @@ namespace Drarotro.Hesiod.Core.Impersonation
             // logged. All three outputs are then left as they were, or partly filled.
             try
             {
-                RegistryKey localKey = Registry.LocalMachine.OpenSubKey(svcPath, false);
+                RegistryKey localKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(svcPath, false);
 
                 encryptedUser = (byte[])localKey.GetValue("SVC_User", RegistryValueKind.Binary);
                 encryptedDomain = (byte[])localKey.GetValue("SVC_Domain", RegistryValueKind.Binary);
@@ -529,7 +529,7 @@ namespace Drarotro.Hesiod.Core.Impersonation
         {
             // KeyReg is appended directly, so it must start with a backslash. Returns null if no
             // value is found. Throws if the key does not exist.
-            RegistryKey keyReg = Registry.LocalMachine.OpenSubKey(svcPath + KeyReg);
+            RegistryKey keyReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(svcPath + KeyReg);
 
             // Net Server Configuration
             string strValue = (string)keyReg.GetValue("PathSetupN");
