@@ -4,7 +4,6 @@ using Drarotro.AutoUpdate.Core.Communication;
 using Drarotro.AutoUpdate.Core.Configuration;
 using Drarotro.AutoUpdate.Core.Deploy;
 using Drarotro.AutoUpdate.Core.Products;
-using Drarotro.AutoUpdate.Download;
 using Drarotro.AutoUpdate.Engine.Communication;
 using Drarotro.AutoUpdate.Engine.Deployment;
 using Drarotro.AutoUpdate.Engine.Entities;

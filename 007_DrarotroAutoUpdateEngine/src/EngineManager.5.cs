@@ -7,17 +7,13 @@ using System.Globalization;
 using System.Collections.Generic;
 
 using Drarotro.AutoUpdate.Core;
-using Drarotro.AutoUpdate.Core.Security;
 using Drarotro.AutoUpdate.Core.Products;
 using Drarotro.AutoUpdate.Core.Communication;
-using Drarotro.AutoUpdate.Engine.Setup;
 using Drarotro.AutoUpdate.Engine.Entities;
 using Drarotro.AutoUpdate.Core.Configuration;
 using Drarotro.Hesiod.Core.Log;
 using Drarotro.AutoUpdate.Engine.Communication;
 using Drarotro.AutoUpdate.Engine.Download;
-using Drarotro.Hesiod.DataModel.FileTools;
-using Drarotro.Hesiod.DataModel.WebTools;
 using System.Runtime.ExceptionServices;
 using RES = Drarotro.AutoUpdate.Engine.Properties.Resources;
 
@@ -405,9 +401,8 @@ namespace Drarotro.AutoUpdate.Engine
 
         private void MarkUpdateHasUserCancelled(string ProductID, string ReleaseID)
         {
-            foreach (DataRow oUpdate in mUpdatesList.Updates.Select("ProductID = '" + ProductID + "' AND ReleaseID = '" + ReleaseID + "'"))
+            foreach (DataRow oUpdate in mUpdatesList.UpdateStatus.Select("ProductID = '" + ProductID + "' AND ReleaseID = '" + ReleaseID + "'"))
             {
-                // Writes -4 straight into the Updates rows, not into UpdateStatus.
                 oUpdate["Status"] = -4;
             }
         }
@@ -575,7 +570,8 @@ namespace Drarotro.AutoUpdate.Engine
                             File.Delete(oldAnnouncementFilePath);
                         }
                         oDownloader.FileSize = 0;
-                        bDownloadComplete = oDownloader.Download(rowUpdate["ProductID"].ToString(), rowUpdate["ReleaseID"].ToString(), sDownloadFolder, Path.GetFileName(drServers[iNextServer]["PackageNotes"].ToString()), drServers[iNextServer]["PackageNotes"].ToString());
+                        oDownloader.Download(rowUpdate["ProductID"].ToString(), rowUpdate["ReleaseID"].ToString(), sDownloadFolder, Path.GetFileName(drServers[iNextServer]["PackageNotes"].ToString()), drServers[iNextServer]["PackageNotes"].ToString(), true);
+                        bDownloadComplete = oDownloader.Error == null;
                         rowUpdateStatus["NotesFile"] = oDownloader.File;
                     }
                     else

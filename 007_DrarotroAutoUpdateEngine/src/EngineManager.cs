@@ -15,13 +15,10 @@ using System.Net.NetworkInformation;
 
 using Drarotro.Hesiod.Downloader;
 using Drarotro.Hesiod.Core;
-using Drarotro.Hesiod.Core.Enum;
-using Drarotro.Hesiod.Core.Files;
 using Drarotro.Hesiod.Core.Globalization;
 using Drarotro.Hesiod.Core.Log;
 using Drarotro.Hesiod.Core.Notification;
 using Drarotro.Hesiod.Core.Registry;
-using Drarotro.Hesiod.Core.System;
 using Drarotro.Hesiod.Core.Utils;
 using Drarotro.Hesiod.DataModel;
 
@@ -33,11 +30,6 @@ using Drarotro.AutoUpdate.Engine.Entities;
 using Drarotro.AutoUpdate.Engine.Properties;
 using Drarotro.AutoUpdate.Core.Products;
 using Drarotro.AutoUpdate.Core;
-using Drarotro.Hesiod.DataModel.UpdatesService.UpdatesServiceRequestResponse;
-using Drarotro.Hesiod.DataModel.UpdatesService.Entities;
-using Drarotro.Hesiod.DataModel.Communication;
-using Drarotro.Hesiod.DataModel.PMCService.WSSoapHeadersPMC;
-using Drarotro.Hesiod.DataModel.UpdatesService.WSSoapHeadersUpdates;
 using Drarotro.Hesiod.DataModel.Communication.Specific;
 #endregion
 

@@ -18,5 +18,16 @@ namespace Drarotro.AutoUpdate.Engine
         DownloadError = -3,
         UserCancelled = -4,
         DeployedWithWarning = -5,
+        Ignored = -6,
+        DownloadTryAgain = 7,
+        DeployTryAgain = 8,
+        DownloadTimeOut = 9,
+        NoDownloaded = DownloadAuthorizationWaiting,
+        Waiting = DownloadAuthorizationWaiting,
+        DownloadRunning = Downloading,
+        DownloadComplete = Downloaded,
+        Installed = Deployed,
+        Success = Deployed,
+        InstalledWithWarnings = DeployedWithWarning,
     }
 }

@@ -15,9 +15,13 @@ namespace Drarotro.AutoUpdate.Core.Communication
             Namespace = "http://tempuri.org/IgnoredUpdates.xsd";
             UpdatesIgnored = new UpdatesIgnoredDataTable();
             Tables.Add(UpdatesIgnored);
+            UpdateDependencies = new UpdatesDataBase.UpdateDependenciesDataTable();
+            Tables.Add(UpdateDependencies);
         }
 
         public UpdatesIgnoredDataTable UpdatesIgnored { get; private set; }
+
+        public UpdatesDataBase.UpdateDependenciesDataTable UpdateDependencies { get; private set; }
 
         public class UpdatesIgnoredDataTable : DataTable
         {

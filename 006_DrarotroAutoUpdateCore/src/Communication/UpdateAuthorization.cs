@@ -50,6 +50,10 @@ namespace Drarotro.AutoUpdate.Core.Communication
                     ApprovalReasonID, ApprovalReasonText, NotesURL, FullName, FamilyDescription, LineDescription, InstallOrder);
             }
 
+            public int Count { get { return Rows.Count; } }
+
+            public System.Collections.IEnumerator GetEnumerator() { return Rows.GetEnumerator(); }
+
             public void RemoveUpdatesRow(UpdatesRow row)
             {
                 Rows.Remove(row);

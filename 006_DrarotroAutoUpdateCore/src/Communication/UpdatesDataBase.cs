@@ -37,6 +37,10 @@ namespace Drarotro.AutoUpdate.Core.Communication
                 UpdateColumns.AddRelease(this);
             }
 
+            public int Count { get { return Rows.Count; } }
+
+            public System.Collections.IEnumerator GetEnumerator() { return Rows.GetEnumerator(); }
+
             public void RemoveUpdatesRow(UpdatesRow row)
             {
                 Rows.Remove(row);

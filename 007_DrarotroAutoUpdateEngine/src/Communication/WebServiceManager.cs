@@ -51,7 +51,7 @@ namespace Drarotro.AutoUpdate.Engine.Communication
             proxyConfiguration = proxyConfig;
             // Culture LCID is captured once at construction, so a later culture change on the
             // thread is not reflected in requests.
-            culture = GlobalizationHelper.GetCurrentCultureLcid().ToString(CultureInfo.InvariantCulture);
+            culture = GlobalizationHelper.GetCurrentCultureLcid(false).ToString(CultureInfo.InvariantCulture);
         }
 
         #endregion

@@ -159,10 +159,8 @@ namespace Drarotro.AutoUpdate.Engine.Download
                     // on that ID.
                     if (!string.IsNullOrEmpty(DownloadID))
                     {
-                        // Integer division: TotalBytes below 100 makes the divisor zero and
-                        // throws. With 5,000 of 20,000 bytes, the divisor is 200 and the result is
-                        // 25.
-                        PercentComplete = Convert.ToInt32((BytesTransferred / (TotalBytes / 100)));
+                        // With 5,000 of 20,000 bytes the result is 25.
+                        PercentComplete = Convert.ToInt32(BytesTransferred * 100 / TotalBytes);
                         // The event is raised without a null check, so a subscriber must be
                         // attached whenever DownloadID is set.
                         DownloadingStatus(mProductID, mReleaseID, DownloadID, PercentComplete, BytesTransferred, TotalBytes);

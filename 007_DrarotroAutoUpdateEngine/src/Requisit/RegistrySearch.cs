@@ -217,8 +217,8 @@ namespace Drarotro.AutoUpdate.Engine.Requisit
                                     // Version compares unset parts as lower. For example, "1.2" is
                                     // less than "1.2.0", so a stored "1.2" fails a "1.2.0"
                                     // minimum.
-                                    Version cmpVersion = new Version(compareToValue);
-                                    Version tmpVersion = new Version(tmpvalue);
+                                    System.Version cmpVersion = new System.Version(compareToValue);
+                                    System.Version tmpVersion = new System.Version(tmpvalue);
                                     return tmpVersion >= cmpVersion;
                                 }
                                 break;
@@ -226,8 +226,8 @@ namespace Drarotro.AutoUpdate.Engine.Requisit
                             case "VERSIONGREATERTHAN":
                                 if (!tmpvalue.Equals(cNOTFOUND) && !string.IsNullOrEmpty(tmpvalue))
                                 {
-                                    Version cmpVersion = new Version(compareToValue);
-                                    Version tmpVersion = new Version(tmpvalue);
+                                    System.Version cmpVersion = new System.Version(compareToValue);
+                                    System.Version tmpVersion = new System.Version(tmpvalue);
                                     return tmpVersion > cmpVersion;
                                 }
                                 break;
