@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,6 +13,7 @@ using Drarotro.Hesiod.Core.Log;
 using Drarotro.Hesiod.Core.RecurrenceCalendar;
 using Drarotro.Hesiod.Core.Utils;
 using Drarotro.Hesiod.Core.Xaml;
+using Microsoft.Win32;
 using Xunit;
 using HesiodImpersonation = Drarotro.Hesiod.Core.Impersonation.Impersonation;
 using HesiodMail = Drarotro.Hesiod.Core.Mail.Mail;
@@ -81,6 +83,31 @@ namespace Drarotro.Tests.Hesiod
                 Assert.Equal("1", new IniParseHelper(file).EnumSection("POSTOS")["PC1"]);
             }
             finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void RegistryConfigUtils_ChecksTheParameterConditionsAgainstTheRegistry()
+        {
+            string subKey = @"SOFTWARE\DrarotroTests\Hesiod" + Guid.NewGuid().ToString("N");
+            string path = @"HKEY_CURRENT_USER\" + subKey;
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(subKey))
+                key.SetValue("Version", "10.2.1");
+            try
+            {
+                Assert.True(RegistryConfigUtils.RegistryKeyExists(path));
+                Assert.True(RegistryConfigUtils.RegistryValueExists(path, "Version"));
+                Assert.False(RegistryConfigUtils.RegistryValueExists(path, "Missing"));
+                Assert.False(RegistryConfigUtils.RegistryKeyExists(path + @"\Missing"));
+
+                DataTable conditions = new DataTable();
+                foreach (string column in new[] { "RegistryKey", "RegistryValue", "Condition", "ReferenceValue" })
+                    conditions.Columns.Add(column);
+                Assert.True(RegistryConfigUtils.RegistryConditionValidated(conditions.Rows.Add(path, "Version", "VERSIONGREATEROREQUALTHAN", "10.2")));
+                Assert.False(RegistryConfigUtils.RegistryConditionValidated(conditions.Rows.Add(path, "Version", "VERSIONLESSTHAN", "10.2")));
+                Assert.False(RegistryConfigUtils.RegistryConditionValidated(conditions.Rows.Add(path, "Missing", "VERSIONGREATERTHAN", "1.0")));
+                Assert.True(RegistryConfigUtils.CompareTextConditions("VALUEEQUALTO", "Sim", "sim"));
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(subKey); }
         }
 
         [Fact]
