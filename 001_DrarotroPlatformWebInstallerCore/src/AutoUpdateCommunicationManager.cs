@@ -8,6 +8,7 @@ namespace Drarotro.Platform.WebInstaller.Core
   using System.Threading.Tasks;
   using Drarotro.AutoUpdate.Core.Configuration;
   using Drarotro.AutoUpdate.Engine.Communication;
+  using Drarotro.Hesiod.DataModel.Communication.Base;
   using Drarotro.Hesiod.DataModel.Communication.Specific;
 
   #endregion
@@ -108,8 +109,8 @@ namespace Drarotro.Platform.WebInstaller.Core
     public UpdateList CheckForApplicationUpdates(IList<string> licenseIds, AppList applicationListToUpdate)
     {
       // The license IDs are copied to a List because the web service manager takes a List, not an
-      // IList.
-      return this._wserviceManager.CheckForApplicationUpdates(licenseIds.ToList<string>(), applicationListToUpdate);
+      // IList. No groups and no adoption level are sent.
+      return this._wserviceManager.CheckForApplicationUpdates(licenseIds.ToList<string>(), null, applicationListToUpdate, AdoptionLevel.NotSend);
     }
 
     /// <summary>

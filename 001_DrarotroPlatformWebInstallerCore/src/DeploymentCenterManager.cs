@@ -14,7 +14,6 @@ using Drarotro.AutoUpdate.Core.Products;
 using Drarotro.AutoUpdate.Engine.Deployment;
 using Drarotro.AutoUpdate.Engine.Download;
 using Drarotro.AutoUpdate.Engine.Entities;
-using Drarotro.Hesiod.Cryptography;
 using Drarotro.Hesiod.DataModel.Communication.Specific;
 using Drarotro.Hesiod.Core.ProcessHelper;
 using Drarotro.Platform.WebInstaller.Core.Properties;
@@ -919,11 +918,11 @@ namespace Drarotro.Platform.WebInstaller.Core
             {
                 if (ex.InnerException == null)
                 {
-                    Log.LogInstallEnd(true, !(this.RestartNeeded == deployMan.NeedToReboot), InstallationHelper.GetModuleDescription(update), ex.Message + " | " + ex.StackTrace);
+                    Log.LogInstallEnd(false, !(this.RestartNeeded == deployMan.NeedToReboot), InstallationHelper.GetModuleDescription(update), ex.Message + " | " + ex.StackTrace);
                 }
                 else
                 {
-                    Log.LogInstallEnd(true, !(this.RestartNeeded == deployMan.NeedToReboot), InstallationHelper.GetModuleDescription(update), ex.Message + " | " + ex.StackTrace + " || " + ex.InnerException.Message + " | " + ex.InnerException.StackTrace);
+                    Log.LogInstallEnd(false, !(this.RestartNeeded == deployMan.NeedToReboot), InstallationHelper.GetModuleDescription(update), ex.Message + " | " + ex.StackTrace + " || " + ex.InnerException.Message + " | " + ex.InnerException.StackTrace);
                 }
 
                 InstallError(this, new InstallEventArgs

@@ -55,7 +55,7 @@ namespace Drarotro.Platform.WebInstaller.Core
                 {
                     // The key is opened read-only, and a missing key means nothing is registered,
                     // which is reported as an empty string.
-                    var keyAU = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Drarotro AutoUpdate" + key, false);
+                    var keyAU = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Ixriren AutoUpdate" + key, false);
                     if (keyAU == null)
                     {
                         return string.Empty;
@@ -71,7 +71,7 @@ namespace Drarotro.Platform.WebInstaller.Core
                 }
                 else
                 {
-                    var keyAUC = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Drarotro AutoUpdateClient" + key, false);
+                    var keyAUC = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Ixriren AutoUpdateClient" + key, false);
                     if (keyAUC == null)
                     {
                         return string.Empty;
@@ -149,13 +149,13 @@ namespace Drarotro.Platform.WebInstaller.Core
                 {
                     case "AUC":
                         {
-                            aKey = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Drarotro AutoUpdateClient", false);
+                            aKey = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Ixriren AutoUpdateClient", false);
                             break;
                         }
 
                     case "AUP":
                         {
-                            aKey = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Drarotro AutoUpdate", false);
+                            aKey = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Ixriren AutoUpdate", false);
                             break;
                         }
 
@@ -167,7 +167,7 @@ namespace Drarotro.Platform.WebInstaller.Core
 
                     default:
                         {
-                            aKey = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Drarotro AutoUpdate\\Applications\\" + family + "\\" + line + "\\" + application, false);
+                            aKey = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + "\\Ixriren AutoUpdate\\Applications\\" + family + "\\" + line + "\\" + application, false);
                             break;
                         }
                 }
@@ -270,14 +270,13 @@ namespace Drarotro.Platform.WebInstaller.Core
                 {
                     string line = issFile.ReadLine();
 
-                    // The greedy ".*" makes the match end at the last "<word>" on the line.
-                    // Capture text such as "key=<TAG>" would leave the prefix in tag after only
-                    // the angle brackets are stripped.
+                    // The greedy ".*" makes the match end at the last "<word>" on the line; the
+                    // tag is the word in the group.
                     var regex = new Regex(@".*<(\w+)>");
                     var matches = regex.Match(line);
 
                     string tag = string.Empty;
-                    foreach (var match in matches.Captures)
+                    foreach (var match in matches.Groups[1].Captures)
                     {
                         tag = match.ToString().Replace("<", string.Empty).Replace(">", string.Empty);
                     }
