@@ -58,7 +58,8 @@ namespace Drarotro.AutoUpdate.Core.Communication
                 UpdateColumns.Add(this, typeof(string), "ProductID", "ReleaseID");
                 UpdateColumns.Add(this, typeof(int), "Status", "UserChoiceType");
                 UpdateColumns.Add(this, typeof(string), "NotesFile", "NotesURL", "PackageFile");
-                UpdateColumns.Add(this, typeof(bool), "PackageNotesDownloaded");
+                UpdateColumns.Add(this, typeof(bool), "PackageNotesDownloaded", "RequisitInstalled");
+                Columns["RequisitInstalled"].DefaultValue = false;
                 UpdateColumns.Add(this, typeof(int), "DownloadTries", "NextServerNumber");
                 UpdateColumns.Add(this, typeof(string), "LastServerID", "InstallId", "DeployError", "DownloadError");
                 UpdateColumns.SetKey(this);

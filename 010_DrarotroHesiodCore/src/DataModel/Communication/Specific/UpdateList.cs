@@ -24,7 +24,8 @@ namespace Drarotro.Hesiod.DataModel.Communication.Specific
         public class UpdatesDataTable : TypedTable<UpdatesRow>
         {
             public UpdatesDataTable() : base("Updates", "ProductID", "ReleaseID", "UpdateType", "ReleaseTypeID", "Family", "Application",
-                "Line", "Major", "Minor", "Revision", "SetupType", "FileCheckSum", "FullName", "InstallOrder", "Cancelled", "CancelledReason") { }
+                "Line", "Major", "Minor", "Revision", "SetupType", "FileCheckSum", "FullName", "InstallOrder", "Cancelled", "CancelledReason",
+                "SeverityType", "FileSize", "ReleaseDate", "InstallationRequired", "ApprovalReasonID") { }
 
             public void RemoveUpdatesRow(UpdatesRow row)
             {
@@ -60,7 +61,7 @@ namespace Drarotro.Hesiod.DataModel.Communication.Specific
 
         public class UpdateServersDataTable : TypedTable<UpdateServersRow>
         {
-            public UpdateServersDataTable() : base("UpdateServers", "ReleaseID", "ServerID", "PackageURL", "PackageNotes") { }
+            public UpdateServersDataTable() : base("UpdateServers", "ProductID", "ReleaseID", "ServerID", "PackageURL", "PackageNotes", "Order") { }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
             {
