@@ -8,7 +8,8 @@ namespace Drarotro.SqlRepair.Wizard
 {
     /// <summary>
     /// Step 6: lists the operations step 5 ran (those with a ScriptError, empty when the script
-    /// succeeded). With none run there is nothing to report, and ExecutionCompleted moves on.
+    /// succeeded), each error on one line. With none run there is nothing to report, and
+    /// ExecutionCompleted moves on.
     /// </summary>
     public class SQLServerAnalysisExectionReportStep : UserControl, IStep
     {
@@ -20,10 +21,10 @@ namespace Drarotro.SqlRepair.Wizard
         public SQLServerAnalysisExectionReportStep()
         {
             Size = new Size(600, 364);
-            lvOperations.Columns.Add("Change", 220);
-            lvOperations.Columns.Add("Database", 100);
-            lvOperations.Columns.Add("File", 100);
-            lvOperations.Columns.Add("Result", 150);
+            lvOperations.Columns.Add("Change", 200);
+            lvOperations.Columns.Add("Database", 90);
+            lvOperations.Columns.Add("File", 90);
+            lvOperations.Columns.Add("Result", 190);
             Controls.Add(lvOperations);
             Controls.Add(header);
         }
@@ -40,7 +41,7 @@ namespace Drarotro.SqlRepair.Wizard
             header.Controls[1].Text = executed.Any(m => m.ScriptError.Length > 0) ? Properties.Resources.RES_ExecutionWithErrors : Properties.Resources.RES_ExecutionSucess;
             lvOperations.Items.Clear();
             foreach (AnalysisOperation operation in executed)
-                lvOperations.Items.Add(new ListViewItem(new[] { operation.Message, operation.DatabaseName, operation.FileName, operation.ScriptError.Length > 0 ? operation.ScriptError : "OK" }));
+                lvOperations.Items.Add(new ListViewItem(new[] { operation.Message, operation.DatabaseName, operation.FileName, operation.ScriptError.Length > 0 ? operation.ScriptError.Replace('\n', ' ').Replace('\r', ' ') : "OK" }));
 
             if (executed.Count == 0)
                 ExecutionCompleted?.Invoke(this, EventArgs.Empty);
