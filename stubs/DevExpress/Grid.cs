@@ -153,6 +153,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             {
                 DataGridViewColumn gridColumn = column.ColumnEdit is RepositoryItemCheckEdit ? (DataGridViewColumn)new DataGridViewCheckBoxColumn() : new DataGridViewTextBoxColumn();
                 gridColumn.HeaderText = column.Caption;
+                gridColumn.FillWeight = column.Width;
                 gridColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
                 Grid.Columns.Add(gridColumn);
             }
@@ -305,6 +306,8 @@ namespace DevExpress.XtraGrid.Columns
         public string Caption { get; set; }
         public bool Visible { get; set; } = true;
         public int VisibleIndex { get; set; }
+        /// <summary>The grid fills its width; columns share it in proportion to their Width.</summary>
+        public int Width { get; set; } = 75;
         public RepositoryItem ColumnEdit { get; set; }
         public OptionsColumn OptionsColumn { get; } = new OptionsColumn();
         public OptionsColumnFilter OptionsFilter { get; } = new OptionsColumnFilter();
