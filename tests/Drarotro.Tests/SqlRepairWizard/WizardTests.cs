@@ -7,9 +7,9 @@ namespace Drarotro.Tests.SqlRepairWizard
 {
     /// <summary>
     /// The wizard and its steps share static state (Wizard.SelectedInstance, the engine's lists),
-    /// so every test that drives them belongs to this one collection and runs alone.
+    /// so these tests run in the engine tests' collection, never beside them.
     /// </summary>
-    [Collection("SqlRepairWizard")]
+    [Collection("SqlEngine")]
     public class WizardTests
     {
         [Fact]
@@ -46,7 +46,7 @@ namespace Drarotro.Tests.SqlRepairWizard
                 var timer = new Timer { Interval = 100 };
                 timer.Tick += (s, e) =>
                 {
-                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != wizard);
+                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != wizard && f.Modal);
                     if (box == null) return;
                     timer.Stop();
                     warned = box.Text;
