@@ -24,7 +24,7 @@ namespace Drarotro.AutoUpdateClient.Core
     {
         #region Enumerados
 
-        public enum enuServiceStatus { InProgress = 0, Success = 1, Idle = 2, Error = 3 };
+        public enum enuServiceStatus { InProgress = 0, Success = 1, Idle = 2, Error = 3, Busy = InProgress, Ready = Success, Canceled = 4 };
         
         #endregion
 
@@ -809,13 +809,13 @@ namespace Drarotro.AutoUpdateClient.Core
                     var rows = list.ProductParameters.Select("Family = '" + (strFamily ?? string.Empty).Replace("'", "''") + "'" + " AND Line = '" + (Line ?? string.Empty).Replace("'", "''") + "'" + " AND ParameterID = 'SERVER_SHARE'");
 
                     if (rows.Length == 0)
-                        throw new Exception(string.Format(Resources.RES_UnknownShare1, strFamily, Line));
+                        throw new Exception(string.Format(Resources.RES_UnknownShare1, strFamily, Line, KeyDisk, newAppsListFilePath));
                     else
                         associatedIniFilePath = rows[0]["SelectedValue"].ToString() + @"\" + KeyDisk + @"\SetupRede\" + Line + @"\SetupN.ini";
 
                     if (!File.Exists(associatedIniFilePath))
                     {
-                        LogHandler.Trace("Ixriren Deployment Center v3.0", "", string.Format(Resources.RES_UnknownShare2, associatedIniFilePath), 0, 0, TraceEventType.Warning);
+                        LogHandler.Trace("Ixriren Deployment Center v3.0", "", string.Format(Resources.RES_UnknownShare2, associatedIniFilePath, KeyDisk), 0, 0, TraceEventType.Warning);
                         // This early return, like the throws above, skips
                         // EndImpersonateStoredUser.
                         return string.Empty;
@@ -1046,7 +1046,7 @@ namespace Drarotro.AutoUpdateClient.Core
         #endregion
 
         #region Variables
-        private static string mAutoUpdateKeyPath = RegistryProxy.ServicesRegKeyPath + @"\Cegid AutoUpdateClient";
+        private static string mAutoUpdateKeyPath = RegistryProxy.ServicesRegKeyPath + @"\" + GlobalConsts.cAutoUpdateClientKey;
 
         /// <summary>
         /// This is read once at type initialisation and refreshed only in LoadLastInstallationLog.

@@ -25,7 +25,7 @@ namespace Drarotro.AutoUpdateClient.Engine
         /// <summary>
         /// The key path is fixed at type load; every method reads ProductInstallDir from this key.
         /// </summary>
-        static string mAutoUpdateKeyPath = RegistryProxy.ServicesRegKeyPath + @"\Cegid AutoUpdateClient";
+        static string mAutoUpdateKeyPath = RegistryProxy.ServicesRegKeyPath + @"\" + GlobalConsts.cAutoUpdateClientKey;
         public bool RebootRequired { get; set; }
 
         public ServiceConfiguration serviceConfiguration { get; set; }
@@ -317,9 +317,9 @@ namespace Drarotro.AutoUpdateClient.Engine
 
                         if (item.ApplicationStatus.Count() > 0)
                         {
-                            objInstallLog.InstallBegin = DateTime.Now;
-                            objInstallLog.InstallIntance = item.Family + "_" + item.Line;
-                            objInstallLog.InstallState = InstallationState.InstallBegin;
+                            item.InstallBegin = DateTime.Now;
+                            item.InstallIntance = item.Family + "_" + item.Line;
+                            item.InstallState = InstallationState.InstallBegin;
 
                             // Services are stopped once per instance, before any of its
                             // applications are installed, and restarted after the loop over its
@@ -389,7 +389,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                                         app.InstallError = rd.LastError;
 
                                         LogHandler.Trace(ServiceTitle, "WorkstationManager",
-                                            PRSN.RES_InstallFailed + "\n" + PRSN.RES_Instance + ": " + objInstallLog.InstallIntance + " " + PRSN.RES_Module + ": " + app.ApplicationDescription + " " + PRSN.RES_Error + ": " + app.InstallError, 3000, 0, TraceEventType.Critical);
+                                            PRSN.RES_InstallFailed + "\n" + PRSN.RES_Instance + ": " + item.InstallIntance + " " + PRSN.RES_Module + ": " + app.ApplicationDescription + " " + PRSN.RES_Error + ": " + app.InstallError, 3000, 0, TraceEventType.Critical);
                                         communicationServer.SendMessage(null,
                                             PRSN.RES_InstallationOf + " " + appDescr + " " + PRSN.RES_FailedWithError + app.InstallError.ToString() + PRSN.RES_Install_SeeEventViewer,
                                             ImportanceEnum.Verbose,
@@ -503,14 +503,14 @@ namespace Drarotro.AutoUpdateClient.Engine
                             RestartSpecificServices(ref servicesList, item.Family + "_" + item.Line);
 
                             //description instance
-                            objInstallLog.InstallEnd = DateTime.Now;
+                            item.InstallEnd = DateTime.Now;
 
                             // Either a failure or a lack of disk space marks the instance as
                             // completed with errors.
                             if (ErrorsExist | NoDiskSpace)
                             {
                                 //ficheiro
-                                objInstallLog.InstallState = InstallationState.InstallCompletedWithErrors;
+                                item.InstallState = InstallationState.InstallCompletedWithErrors;
                                 communicationServer.SendMessage(null,
                                     PRSN.RES_InstallationOf + " " + item.FamilyDescription + " " + PRSN.RES_CompletedWithErrors,
                                     ImportanceEnum.Normal,
@@ -520,7 +520,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                             else
                             {
                                 //ficheiro
-                                objInstallLog.InstallState = InstallationState.InstallCompletedWithSuccess;
+                                item.InstallState = InstallationState.InstallCompletedWithSuccess;
                                 communicationServer.SendMessage(null,
                                     PRSN.RES_InstallationOf + " " + item.FamilyDescription + " " + PRSN.RES_CompletedWithSuccess,
                                     ImportanceEnum.Normal,
@@ -537,7 +537,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                     foreach (var item in lstInstallLog) //ciclo apenas para serialização da lista por causa do xml da mensagem
                     {
                         item.IsLastInstance = true;
-                        PersistenceHelper.SaveInstallationLog(objInstallLog);
+                        PersistenceHelper.SaveInstallationLog(item);
                     }
 
                     //escrever o estado final do Status.aut
@@ -599,7 +599,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                         }
                     }
 
-                    PersistenceHelper.SaveInstallationLog(objInstallLog);
+                    PersistenceHelper.SaveInstallationLog(item);
                 }
                 communicationServer.SendFinalMessage(null, ex.Message, ImportanceEnum.Error, MessageTypeEnum.InstallFailed, lstInstallLog);
                 PersistenceHelper.UpdateWorkstationServerStatus(serviceConfiguration, true, PersistenceHelper.enuServiceStatus.Error, PRSN.RES_Status_UpdateError);
@@ -706,7 +706,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                             }
 
                             //vai fazer shutdown aos módulos da aup (cencoser e status)
-                            List<string> IsRunning = ValidateProcessList(communicationServer, deployer.AutoUpdateClientFolder, aup_ws_modulesinuse, objInstallLog.InstallIntance);
+                            List<string> IsRunning = ValidateProcessList(communicationServer, deployer.AutoUpdateClientFolder, aup_ws_modulesinuse, item.InstallIntance);
 
                             if (IsRunning.Count == 0)
                             {
@@ -721,7 +721,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                                 // installed; the outer loop then stops on InstanceAborted.
                                 if (ErrorsExist == false)
                                 {
-                                    ShutdownSpecificServices(ref pendingInsts, objInstallLog.InstallIntance);
+                                    ShutdownSpecificServices(ref pendingInsts, item.InstallIntance);
 
                                     for (int k = 0; k < item.ApplicationStatus.Count(); k++)
                                     {
@@ -782,7 +782,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                                                 app.InstallError = rd.LastError;
 
                                                 LogHandler.Trace(ServiceTitle, "WorkstationManager",
-                                                    PRSN.RES_InstallFailed + "\n" + PRSN.RES_Instance + ": " + objInstallLog.InstallIntance + " " + PRSN.RES_Module + ": " + app.ApplicationDescription + " " + PRSN.RES_Error + ": " + app.InstallError, 3000, 0, TraceEventType.Critical);
+                                                    PRSN.RES_InstallFailed + "\n" + PRSN.RES_Instance + ": " + item.InstallIntance + " " + PRSN.RES_Module + ": " + app.ApplicationDescription + " " + PRSN.RES_Error + ": " + app.InstallError, 3000, 0, TraceEventType.Critical);
 
                                                 communicationServer.SendMessage(null,
                                                     PRSN.RES_InstallationOf + " " + requirementName + " " + PRSN.RES_FailedWithError + app.InstallError.ToString(),
@@ -854,7 +854,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                                                 else
                                                 {
                                                     LogHandler.Trace(ServiceTitle, "WorkstationManager",
-                                                        PRSN.RES_InstallFailed + "\n" + PRSN.RES_Instance + ": " + objInstallLog.InstallIntance + " " + PRSN.RES_Module + ": " + aup_app.Application + " " + PRSN.RES_Error + ": " + deployer.InstallError, 3000, 0, TraceEventType.Critical);
+                                                        PRSN.RES_InstallFailed + "\n" + PRSN.RES_Instance + ": " + item.InstallIntance + " " + PRSN.RES_Module + ": " + aup_app.Application + " " + PRSN.RES_Error + ": " + deployer.InstallError, 3000, 0, TraceEventType.Critical);
                                                     app.InstallState = InstallationState.InstallCompletedWithErrors;
                                                     app.InstallStateDescription = app.InstallState.ToString();
                                                     app.InstallError = deployer.InstallError;
@@ -903,13 +903,13 @@ namespace Drarotro.AutoUpdateClient.Engine
                                     }
 
                                     //restarts required services
-                                    RestartSpecificServices(ref pendingInsts, objInstallLog.InstallIntance);
+                                    RestartSpecificServices(ref pendingInsts, item.InstallIntance);
 
-                                    objInstallLog.InstallEnd = DateTime.Now;
+                                    item.InstallEnd = DateTime.Now;
 
                                     if (ErrorsExist | NoDisktSpace)
                                     {
-                                        objInstallLog.InstallState = InstallationState.InstallCompletedWithErrors;
+                                        item.InstallState = InstallationState.InstallCompletedWithErrors;
                                         communicationServer.SendMessage(null,
                                             PRSN.RES_InstallationOf + " " + instance.ToList()[0].FamilyDescription[strLCIDCulture] + " " + PRSN.RES_CompletedWithErrors,
                                             ImportanceEnum.Normal,
@@ -918,10 +918,10 @@ namespace Drarotro.AutoUpdateClient.Engine
 
                                     }
                                     else if (ServerInstallInProgress)
-                                        objInstallLog.InstallState = InstallationState.InstallCompletedWithSuccess;
+                                        item.InstallState = InstallationState.InstallCompletedWithSuccess;
                                     else
                                     {
-                                        objInstallLog.InstallState = InstallationState.InstallCompletedWithSuccess;
+                                        item.InstallState = InstallationState.InstallCompletedWithSuccess;
                                         communicationServer.SendMessage(null,
                                             PRSN.RES_InstallationOf + " " + instance.ToList()[0].FamilyDescription[strLCIDCulture] + " " + PRSN.RES_CompletedWithSuccess,
                                             ImportanceEnum.Normal,
@@ -941,20 +941,20 @@ namespace Drarotro.AutoUpdateClient.Engine
                                     message += "- " + module + "\n";
 
                                 LogHandler.Trace(ServiceTitle, "WorkstationManager",
-                                    PRSN.RES_ModulesInMemoryAbort + "\n" + PRSN.RES_Instance + ": " + objInstallLog.InstallIntance + "\n" + message);
+                                    PRSN.RES_ModulesInMemoryAbort + "\n" + PRSN.RES_Instance + ": " + item.InstallIntance + "\n" + message);
                                 SelfNoUpdates = true;
 
                                 //Guarda no log de instalação informação de AppsInUse
-                                objInstallLog.InstallState = InstallationState.InstallCompletedWithBlock;
-                                objInstallLog.ModulesInUseList = instance.ToList()[0].ModulesInUse;
-                                objInstallLog.InstallEnd = DateTime.Now;
+                                item.InstallState = InstallationState.InstallCompletedWithBlock;
+                                item.ModulesInUseList = instance.ToList()[0].ModulesInUse;
+                                item.InstallEnd = DateTime.Now;
 
                                 // Only the first time an instance is blocked is recorded, so the
                                 // waiting period counts from that moment rather than from each
                                 // retry.
-                                if (!ServiceWorkingThread.blockedInstalls.ContainsKey(objInstallLog.InstallIntance))
+                                if (!ServiceWorkingThread.blockedInstalls.ContainsKey(item.InstallIntance))
                                 {
-                                    ServiceWorkingThread.blockedInstalls.Add(objInstallLog.InstallIntance, DateTime.Now);
+                                    ServiceWorkingThread.blockedInstalls.Add(item.InstallIntance, DateTime.Now);
                                 }
 
                                 // The block message includes the time of the first block and the
@@ -964,10 +964,10 @@ namespace Drarotro.AutoUpdateClient.Engine
                                     PRSN.RES_InstallationOf + " " + instance.ToList()[0].FamilyDescription[strLCIDCulture].ToString() + " (" + instance.ToList()[0].Description[strLCIDCulture].ToString() + ") " + PRSN.RES_AbortByModulesInUse,
                                     ImportanceEnum.Error,
                                     IsRunning,
-                                    ServiceWorkingThread.blockedInstalls[objInstallLog.InstallIntance],
+                                    ServiceWorkingThread.blockedInstalls[item.InstallIntance],
                                     MaxWaitingPeriod,
                                     lstInstallLog,
-                                    objInstallLog.ModulesInUseList);
+                                    item.ModulesInUseList);
 
                                 //escrever o estado final do Status.aut
                                 PersistenceHelper.UpdateWorkstationServerStatus(serviceConfiguration, true, PersistenceHelper.enuServiceStatus.Canceled, Drarotro.AutoUpdateClient.Engine.Properties.Resources.RES_AppsInUse);
@@ -1011,7 +1011,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                 foreach (var item in lstInstallLog)
                 {
                     item.IsLastInstance = true;
-                    PersistenceHelper.SaveInstallationLog(objInstallLog);
+                    PersistenceHelper.SaveInstallationLog(item);
                 }
 
                 // A run that ended blocked by modules in use skips the final message here, because
@@ -1090,7 +1090,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                             }
                         }
                     }
-                    PersistenceHelper.SaveInstallationLog(objInstallLog);
+                    PersistenceHelper.SaveInstallationLog(item);
                 }
                 communicationServer.SendFinalMessage(null, ex.Message, ImportanceEnum.Error, MessageTypeEnum.InstallFailed, lstInstallLog);
                 PersistenceHelper.UpdateWorkstationServerStatus(serviceConfiguration, true, PersistenceHelper.enuServiceStatus.Error, PRSN.RES_Status_UpdateError);

@@ -3,7 +3,6 @@ using Drarotro.Hesiod.Core;
 using Drarotro.Hesiod.Core.Configuration;
 using Drarotro.Hesiod.Core.Log;
 using System;
-using Drarotro.AutoUpdate.Core.Plugins.Upgrade;
 using Drarotro.Hesiod.Core.Registry;
 using System.IO;
 using Microsoft.Win32;
@@ -163,7 +162,7 @@ namespace Drarotro.AutoUpdateClient.Core.Configuration
 
                 if (this.CleanHistoryConfig.CleanHistory)
                 {
-                    string[] files = Directory.GetFiles(autoUpdateDir + @"\Configuration\logs");
+                    string[] files = Directory.GetFiles(autoUpdateDir + @"\Configuration\Logs");
                     DateTime limitDate;
 
                     // Reading the time once gives every comparison the same cutoff, e.g. a limit
