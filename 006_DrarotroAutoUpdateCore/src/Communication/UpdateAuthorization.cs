@@ -38,6 +38,9 @@ namespace Drarotro.AutoUpdate.Core.Communication
                 UpdateColumns.Add(this, typeof(bool), "InstallationRequired");
                 UpdateColumns.Add(this, typeof(string), "ApprovalReasonID", "ApprovalReasonText", "NotesURL", "FullName", "FamilyDescription", "LineDescription");
                 UpdateColumns.Add(this, typeof(int), "InstallOrder");
+                // Keyed, so that loading the set from its own reader (CommunicationManager) merges
+                // rows instead of appending them.
+                UpdateColumns.SetKey(this);
             }
 
             public UpdatesRow AddUpdatesRow(string ProductID, string ReleaseID, string UpdateType, string ReleaseTypeID, string Family, string Application, string Line,
@@ -69,6 +72,7 @@ namespace Drarotro.AutoUpdate.Core.Communication
             public UpdateDependenciesDataTable() : base("UpdateDependencies")
             {
                 UpdateColumns.AddDependency(this);
+                UpdateColumns.SetKey(this, "DepProductID");
             }
 
             public UpdateDependenciesRow AddUpdateDependenciesRow(string ProductID, string ReleaseID, string DepProductID, string DepMajor, string DepMinor, string DepRevision, string DepReason, string DepFamily, string DepLine, string DepApplication, string DepFullName)

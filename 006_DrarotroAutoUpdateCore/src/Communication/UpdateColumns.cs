@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 
 namespace Drarotro.AutoUpdate.Core.Communication
 {
@@ -45,9 +46,9 @@ namespace Drarotro.AutoUpdate.Core.Communication
                 "DepReason", "DepFamily", "DepLine", "DepApplication", "DepFullName");
         }
 
-        internal static void SetKey(DataTable table)
+        internal static void SetKey(DataTable table, params string[] extraKeyColumns)
         {
-            table.PrimaryKey = new DataColumn[] { table.Columns["ProductID"], table.Columns["ReleaseID"] };
+            table.PrimaryKey = new[] { "ProductID", "ReleaseID" }.Concat(extraKeyColumns).Select(name => table.Columns[name]).ToArray();
         }
 
         internal static DataRow AddRow(DataTable table, params object[] values)

@@ -85,7 +85,7 @@ namespace Drarotro.AutoUpdate.Core.Configuration
 
             // If the service key is missing, OpenSubKey returns null and the GetValue call below
             // throws.
-            RegistryKey autoUpdateRegistry = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + @"\Cegid AutoUpdate");
+            RegistryKey autoUpdateRegistry = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + @"\Ixriren AutoUpdate");
 
             AutoUpdateConfiguration autoUpdateConfiguration;
             // PATH holds the service executable; its directory is the root for the Configuration

@@ -79,7 +79,7 @@ namespace Drarotro.AutoUpdate.Core.Products
         /// <summary>
         /// Auto update applications registry key
         /// </summary>
-        private string mAutoUpdateKeyPath = RegistryProxy.ServicesRegKeyPath + @"\Cegid AutoUpdate";
+        private string mAutoUpdateKeyPath = RegistryProxy.ServicesRegKeyPath + @"\Ixriren AutoUpdate";
         #endregion
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace Drarotro.AutoUpdate.Core.Products
             RegistryKey rkPWS = Registry.LocalMachine.OpenSubKey(RegistryProxy.PwsRegistryKeyPath, false);
             rkPWS.Close();
 
-            RegistryKey rkFamilies = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + @"\Cegid AutoUpdate\Applications", false);
+            RegistryKey rkFamilies = Registry.LocalMachine.OpenSubKey(RegistryProxy.ServicesRegKeyPath + @"\Ixriren AutoUpdate\Applications", false);
             if (rkFamilies != null)
             {
                 // Registry family names come first, and families found only in the list are
