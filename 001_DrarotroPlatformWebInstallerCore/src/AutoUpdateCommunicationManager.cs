@@ -33,6 +33,11 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// removed on finish or error.
     /// </summary>
     private List<KeyValuePair<string, string>> _installIDs = new List<KeyValuePair<string, string>>();
+    /// <summary>
+    /// The last report queued. The web service manager's calls must not overlap, so each report
+    /// runs after the one before it, in the order the events came.
+    /// </summary>
+    private Task _reports = Task.FromResult(0);
 
     /// <summary>
     /// Constructor
@@ -133,15 +138,15 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// <param name="ex">exception that the download produced</param>
     private void NotifyDownloadError(List<string> licenseIDs, string productID, string releaseID, Exception ex)
     {
-      System.Threading.Tasks.Task.Factory.StartNew(() =>
+      this.Report(() =>
       {
         // The key is plain concatenation with no separator. So product "A1" with release "2" and
         // product "A" with release "12" both give "A12" and would pick up each other's download
         // ID.
         var id = this._downloadIDs.Where(x => x.Key.Equals(productID + releaseID)).FirstOrDefault();
         // FirstOrDefault on a KeyValuePair returns a pair with a null key and value when nothing
-        // matches. The error is reported only if the matching start task has already stored its
-        // ID; otherwise it is silently dropped.
+        // matches. The error is sent after the start report, so its ID is stored unless that
+        // report failed.
         if (!id.Equals(new KeyValuePair<string, string>()))
         {
           this._wserviceManager.NotifyDownloadError(licenseIDs, productID, releaseID, id.Value, ex);
@@ -165,10 +170,10 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// <param name="releaseID">id of the update being downloaded</param>
     private void NotifyDownloadFinished(List<string> licenseIDs, string productID, string releaseID)
     {
-      System.Threading.Tasks.Task.Factory.StartNew(() =>
+      this.Report(() =>
       {
-        // This runs on its own task, with no ordering against the start task. If the start report
-        // has not returned yet, no ID is found and the finish is not reported.
+        // This runs after the start report. If that report failed, no ID is found and the
+        // finish is not reported.
         var id = this._downloadIDs.Where(x => x.Key.Equals(productID + releaseID)).FirstOrDefault();
         if (!id.Equals(new KeyValuePair<string, string>()))
         {
@@ -190,13 +195,12 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// <param name="serverID">id of the product's server being updated</param>
     private void NotifyDownloadStarted(List<string> licenseIDs, string productID, string releaseID, string serverID)
     {
-      System.Threading.Tasks.Task.Factory.StartNew(() =>
+      this.Report(() =>
       {
         // The web service returns the download ID that the finish and error reports must quote
         // later.
         var downloadID = this._wserviceManager.NotifyDownloadStarted(licenseIDs, releaseID, serverID);
-        // The shared list is changed from pool threads without any lock, so concurrent starts and
-        // finishes can race on it.
+        // The reports run one at a time, so the shared list is not changed concurrently.
         _downloadIDs.Add(new KeyValuePair<string, string>(productID + releaseID, downloadID));
       }).ContinueWith(r =>
       {
@@ -213,7 +217,7 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// <param name="ex">exception that occured</param>
     private void NotifyInstallationError(List<string> licenseIDs, string productID, string releaseID, Exception ex)
     {
-      System.Threading.Tasks.Task.Factory.StartNew(() =>
+      this.Report(() =>
       {
         // The lookup uses the install list, not the download list, so an install report never
         // consumes a download ID.
@@ -237,7 +241,7 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// <param name="releaseID">id of the update being installed</param>
     private void NotifyInstallationFinished(List<string> licenseIDs, string productID, string releaseID)
     {
-      System.Threading.Tasks.Task.Factory.StartNew(() =>
+      this.Report(() =>
       {
         var id = this._installIDs.Where(x => x.Key.Equals(productID + releaseID)).FirstOrDefault();
         if (!id.Equals(new KeyValuePair<string, string>()))
@@ -261,7 +265,7 @@ namespace Drarotro.Platform.WebInstaller.Core
     /// <param name="releaseID">id of the update being installed</param>
     private void NotifyInstallationStarted(List<string> licenseIDs, string productID, string releaseID)
     {
-      System.Threading.Tasks.Task.Factory.StartNew(() =>
+      this.Report(() =>
       {
         // The ID returned here is what the finish and error reports for this product and release
         // must send.
@@ -273,6 +277,17 @@ namespace Drarotro.Platform.WebInstaller.Core
       });
     }
     #endregion
+
+    /// <summary>
+    /// Queues a report on a background task, after the reports queued before it.
+    /// </summary>
+    private Task Report(Action report)
+    {
+      lock (this._installIDs)
+      {
+        return this._reports = this._reports.ContinueWith(r => report());
+      }
+    }
 
     #region Events
 
