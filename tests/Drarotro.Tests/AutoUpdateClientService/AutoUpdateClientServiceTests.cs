@@ -131,9 +131,9 @@ namespace Drarotro.Tests.AutoUpdateClientService
             {
                 Assert.Equal(machine.Share, ServiceWorkingThread.ServerLocation);
                 // A previous install of the instance, named as the service found it in the registry.
-                var app = ServiceWorkingThread.AvailableApplications[(machine.Family + "_XRP_APP").ToUpper()];
+                var app = ServiceWorkingThread.AvailableApplications[(machine.Family + "_" + ClientMachine.Line + "_app").ToUpper()];
                 var last = new InstallStatus { InstallIntance = app.Family + "_" + app.Line, Family = app.Family, Line = app.Line, InstallState = InstallationState.CompletedSuccess };
-                last.ApplicationStatus.Add(new ApplicationStatus { Application = "APP", Family = app.Family, Line = app.Line, Version = "10.0000.0001", InstallState = InstallationState.CompletedSuccess });
+                last.ApplicationStatus.Add(new ApplicationStatus { Application = "app", Family = app.Family, Line = app.Line, Version = "10.0000.0001", InstallState = InstallationState.CompletedSuccess });
                 PersistenceHelper.SaveInstallationLog(last);
 
                 var status = Assert.Single(client.Proxy.GetLatestInstallStatus(null));
@@ -150,21 +150,23 @@ namespace Drarotro.Tests.AutoUpdateClientService
             {
                 PersistenceHelper.ResetLastExecutionDate();
                 DateTime begin = DateTime.Now.AddSeconds(-1);
-                // The run window opens after the client has registered, before the loop's next look.
+                // The loop waits while another install runs: here until the client has registered.
+                ServiceWorkingThread.InstallationInProgress = true;
                 using (var service = new RunningService(c =>
                 {
                     c.IsActive = true;
-                    c.ScheduleConfig.RecurrenceCalendar.DailyRecurrenceStartTime = DateTime.Now.TimeOfDay + TimeSpan.FromSeconds(1.5);
+                    c.ScheduleConfig.RecurrenceCalendar.DailyRecurrenceStartTime = TimeSpan.Zero;
                     c.ScheduleConfig.RecurrenceCalendar.DailyRecurrenceEndTime = TimeSpan.FromHours(24);
                 }))
                 using (var client = new ServiceClient(service.Port))
                 {
+                    ServiceWorkingThread.InstallationInProgress = false;
                     Assert.True(client.Final.Wait(Wait));
                     service.Stop();
 
                     Assert.Equal(MessageTypeEnum.InstallSucceeded, client.FinalType);
                     Assert.NotEmpty(client.Messages);
-                    Assert.Equal("10.0000.0002", ClientMachine.ReadValue(machine.AppKey("APP"), "VERSION"));
+                    Assert.Equal("10.0000.0002", ClientMachine.ReadValue(machine.AppKey("app"), "VERSION"));
                     Assert.Single(Directory.GetFiles(Path.Combine(machine.Client, "Configuration", "Logs"), "*_Last.xml"));
                     Assert.Equal(((int)PersistenceHelper.enuServiceStatus.Ready).ToString(), Heartbeat(machine, "StatusID"));
                     Assert.Equal(service.Port.ToString(), Heartbeat(machine, "Port"));
@@ -184,7 +186,7 @@ namespace Drarotro.Tests.AutoUpdateClientService
 
                 Assert.True(client.Final.Wait(Wait));
                 Assert.Equal(MessageTypeEnum.InstallSucceeded, client.FinalType);
-                Assert.Equal("10.0000.0002", ClientMachine.ReadValue(machine.AppKey("APP"), "VERSION"));
+                Assert.Equal("10.0000.0002", ClientMachine.ReadValue(machine.AppKey("app"), "VERSION"));
             }
         }
 
@@ -196,12 +198,12 @@ namespace Drarotro.Tests.AutoUpdateClientService
                 var offered = new ServerAppsList();
                 offered.Add(new ServerApp
                 {
-                    Family = machine.Family, Line = ClientMachine.Line, App = "NEW", KeyDisk = machine.Family, Version = "10.0000.0001",
+                    Family = machine.Family, Line = ClientMachine.Line, App = "new", KeyDisk = machine.Family, Version = "10.0000.0001",
                     InstallOrder = 1, FamilyInstallOrder = 1, Visible = true,
                     FamilyDescriptions = ClientMachine.Descriptions("ERP"), LineDescriptions = ClientMachine.Descriptions("Executive"), ApplicationDescriptions = ClientMachine.Descriptions("Payroll"),
                 });
                 XamlLoader<ServerAppsList>.Serialize((machine.Share + @"\WindowsService300\AutoUpdate\Configuration\ServerApps.xml").Replace('\\', '/'), offered);
-                machine.AddPackage("NEW", "RegistryKey=" + machine.AppKey("NEW") + "\nVersion=10.0000.0001\n");
+                machine.AddPackage("new", "RegistryKey=" + machine.AppKey("new") + "\nVersion=10.0000.0001\n");
 
                 using (var service = new RunningService())
                 using (var client = new ServiceClient(service.Port))
@@ -213,7 +215,7 @@ namespace Drarotro.Tests.AutoUpdateClientService
                     client.Proxy.StartNewInstall(null, newApps.Key.ToList(), newApps.Value);
 
                     Assert.True(client.Final.Wait(Wait));
-                    Assert.Equal("10.0000.0001", ClientMachine.ReadValue(machine.AppKey("NEW"), "VERSION"));
+                    Assert.Equal("10.0000.0001", ClientMachine.ReadValue(machine.AppKey("new"), "VERSION"));
                 }
             }
         }
@@ -232,7 +234,7 @@ namespace Drarotro.Tests.AutoUpdateClientService
 
                     Assert.True(client.Final.Wait(Wait));
                     Assert.Equal(MessageTypeEnum.Info, client.FinalType);
-                    Assert.Equal("10.0000.0001", ClientMachine.ReadValue(machine.AppKey("APP"), "VERSION"));
+                    Assert.Equal("10.0000.0001", ClientMachine.ReadValue(machine.AppKey("app"), "VERSION"));
                 }
             }
         }
