@@ -266,6 +266,7 @@ namespace Drarotro.AutoUpdate.Engine
                     File.Delete(packageFile);
                     status["Status"] = UpdateStatus.DownloadTimeOut;
                     status["DownloadError"] = message;
+                    DownloadFailed = true;
                     mWebService.NotifyDownloadError(mAutoUpdateConfig.Licenses, sProductID, sReleaseID, sDownloadID, new Exception(message));
                 }
 

@@ -64,6 +64,7 @@ namespace Drarotro.Tests.AutoUpdateService
                 + " SeverityDesc='Mandatory' ReleaseDate='2026-11-30T00:00:00' ReleaseReason='SP1' InstallationRequired='false' ApprovalReasonID='0'"
                 + " FullName='Ixriren ERP' InstallOrder='1' PreApprovedUpdate='false' Offline='false'"
                 + (fileCheckSum == null ? "" : " FileCheckSum='" + fileCheckSum + "'")
+                + (packageUrl == null ? "" : " FileSize='10000000'")
                 + " Package='" + (packageUrl ?? "erp.zip") + "' Notes='erp.html' /></Catalogue>");
 
             DeploymentCenter = new Stubs.DeploymentCenter.Program(Path.Combine(Root, "catalogue.xml"), packages, FreePort(), FreePort());
@@ -136,6 +137,19 @@ namespace Drarotro.Tests.AutoUpdateService
             File.Delete(ConfigFile("UpdateApprovals.xml"));
             new StatusManager(AutoUpdatePath).CheckForUpdates();
             WaitFor(() => File.Exists(ConfigFile("UpdateApprovals.xml")));
+        }
+
+        /// <summary>
+        /// Answers every update UpdateOUT.xml offers with this choice in UpdateIN.xml, as a console does.
+        /// </summary>
+        public void Approve(UserChoiceType choice)
+        {
+            CommunicationManager communication = new CommunicationManager(ConfigFile("UpdateOUT.xml"), ConfigFile("UpdateIN.xml"), ConfigFile("UpdateHistory.xml"));
+            UpdateAuthorization updates = communication.GetUpdatesToAprove();
+            Assert.NotEmpty(updates.Updates.Rows);
+            foreach (System.Data.DataRow row in updates.Updates.Rows)
+                row["UserChoiceType"] = (int)choice;
+            communication.AddAprovedUpdate(updates);
         }
 
         public Status Status
