@@ -137,7 +137,8 @@ namespace Drarotro.Tests.AutoUpdateService
             TcpListener slow = new TcpListener(IPAddress.Loopback, 0);
             slow.Start();
             int sent = 0;
-            new Thread(() =>
+            bool stopped = false;
+            Thread sender = new Thread(() =>
             {
                 try
                 {
@@ -147,7 +148,7 @@ namespace Drarotro.Tests.AutoUpdateService
                         stream.Read(new byte[4096], 0, 4096);
                         byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10000000\r\n\r\n");
                         stream.Write(header, 0, header.Length);
-                        for (; sent < 1000; sent++)
+                        for (; sent < 1000 && !stopped; sent++)
                         {
                             stream.Write(new byte[100], 0, 100);
                             Thread.Sleep(50);
@@ -157,7 +158,8 @@ namespace Drarotro.Tests.AutoUpdateService
                 catch (IOException)
                 {
                 }
-            }) { IsBackground = true }.Start();
+            }) { IsBackground = true };
+            sender.Start();
 
             using (UpdatePass pass = new UpdatePass(AutoUpdateMode.Automatic, packageUrl: "http://127.0.0.1:" + ((IPEndPoint)slow.LocalEndpoint).Port + "/erp.zip"))
             {
@@ -169,6 +171,8 @@ namespace Drarotro.Tests.AutoUpdateService
                 pass.Stop();
                 pass.WaitFor(() => File.Exists(pass.ConfigFile("UpdateApprovals.xml")));
 
+                stopped = true;
+                sender.Join();
                 Assert.True(sent < 1000);
                 Assert.Contains("DownloadError", pass.DeploymentCenter.Service.Notifications.Select(n => n.Type));
                 Assert.Equal("10.0.0", pass.InstalledVersion);

@@ -93,6 +93,8 @@ namespace Drarotro.Tests.AutoUpdateService
                 key.SetValue("PRODUCTINSTALLDIR", Path.Combine(Root, "ERP"));
             }
 
+            Registry.LocalMachine.CreateSubKey(Drarotro.AutoUpdate.Core.GlobalConst.cRUNONCEKEY).Close();
+
             AutoUpdateConfiguration config = new AutoUpdateConfiguration();
             config.UpdateConfig = new UpdateConfiguration(mode, false, false, Path.Combine(Root, "Downloads"), true, false);
             config.UpdateConfig.Applications = new ApplicationsList { new ApplicationSetting("ERP100", "LE") };

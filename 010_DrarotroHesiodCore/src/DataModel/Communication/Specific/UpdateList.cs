@@ -61,7 +61,7 @@ namespace Drarotro.Hesiod.DataModel.Communication.Specific
 
         public class UpdateServersDataTable : TypedTable<UpdateServersRow>
         {
-            public UpdateServersDataTable() : base("UpdateServers", "ProductID", "ReleaseID", "ServerID", "PackageURL", "PackageNotes", "Order") { }
+            public UpdateServersDataTable() : base("UpdateServers", "ReleaseID", "ServerID", "PackageURL", "PackageNotes", "ProductID", "Order") { }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
             {
