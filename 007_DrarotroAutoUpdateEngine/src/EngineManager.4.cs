@@ -341,7 +341,7 @@ namespace Drarotro.AutoUpdate.Engine
                         string pApp = r["Application"].ToString();
 
                         // Look for Reg path VERSIONS
-                        RegistryKey regApps = Registry.LocalMachine.OpenSubKey(string.Format(RegistryProxy.ServicesRegKeyPath + @"\Cegid AutoUpdate\Applications\{0}\{1}\{2}", pFamily, pLine, pApp), false);
+                        RegistryKey regApps = Registry.LocalMachine.OpenSubKey(string.Format(RegistryProxy.ServicesRegKeyPath + @"\Ixriren AutoUpdate\Applications\{0}\{1}\{2}", pFamily, pLine, pApp), false);
 
                         if (regApps == null)
                         {

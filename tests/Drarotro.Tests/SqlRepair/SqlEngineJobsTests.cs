@@ -37,9 +37,11 @@ namespace Drarotro.Tests.SqlRepair
             return server;
         }
 
+        // Enlist=false: Mono's WCF transaction channels (opened by other tests on the same xunit
+        // thread) complete a TransactionScope they never dispose, and SqlClient would trip on it.
         public static string ConnectionString(TdsServer server, string password)
         {
-            return "Data Source=127.0.0.1," + server.Port + ";User ID=sa;Password=" + password + ";Connect Timeout=5";
+            return "Data Source=127.0.0.1," + server.Port + ";User ID=sa;Password=" + password + ";Connect Timeout=5;Enlist=false";
         }
 
         static string[] Analyse(string cs)

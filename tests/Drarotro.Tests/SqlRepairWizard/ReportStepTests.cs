@@ -42,7 +42,7 @@ namespace Drarotro.Tests.SqlRepairWizard
 
         public ReportStepTests()
         {
-            _cs = new SqlConnectionStringBuilder { DataSource = "127.0.0.1," + _server.Port, InitialCatalog = "master", UserID = "sa", Password = "Stand-in#1", ConnectTimeout = 5 }.ConnectionString;
+            _cs = new SqlConnectionStringBuilder { DataSource = "127.0.0.1," + _server.Port, InitialCatalog = "master", UserID = "sa", Password = "Stand-in#1", ConnectTimeout = 5, Enlist = false }.ConnectionString;
             new AnalysisStep().Run(_cs);
             _form.Controls.Add(_step);
             _form.Show();
