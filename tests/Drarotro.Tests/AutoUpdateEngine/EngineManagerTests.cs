@@ -81,17 +81,21 @@ namespace Drarotro.Tests.AutoUpdateEngine
                 var engine = new EngineManager();
                 engine.InitEngine(folder.Config(), DateTime.MinValue);
 
-                Call(engine, "QueryForAprovedUpdates");
+                // The engine's own passes (started by its UpdateIN.xml watcher) hold the same lock.
+                lock (engine)
+                {
+                    Call(engine, "QueryForAprovedUpdates");
 
-                db = folder.Load();
-                DataRow rejected = db.UpdateStatus.FindByProductIDReleaseID("P1", "R1");
-                DataRow approved = db.UpdateStatus.FindByProductIDReleaseID("P1", "R2");
-                Assert.Equal((int)UpdateStatus.UserCancelled, rejected["Status"]);
-                Assert.Equal((int)UserChoiceType.UserRejected, rejected["UserChoiceType"]);
-                Assert.Equal((int)UpdateStatus.DownloadWaiting, approved["Status"]);
-                Assert.Equal((int)UserChoiceType.PreApproved, approved["UserChoiceType"]);
-                // Each answer is applied once.
-                Assert.False(File.Exists(updateIN));
+                    db = folder.Load();
+                    DataRow rejected = db.UpdateStatus.FindByProductIDReleaseID("P1", "R1");
+                    DataRow approved = db.UpdateStatus.FindByProductIDReleaseID("P1", "R2");
+                    Assert.Equal((int)UpdateStatus.UserCancelled, rejected["Status"]);
+                    Assert.Equal((int)UserChoiceType.UserRejected, rejected["UserChoiceType"]);
+                    Assert.Equal((int)UpdateStatus.DownloadWaiting, approved["Status"]);
+                    Assert.Equal((int)UserChoiceType.PreApproved, approved["UserChoiceType"]);
+                    // Each answer is applied once.
+                    Assert.False(File.Exists(updateIN));
+                }
             }
         }
 
