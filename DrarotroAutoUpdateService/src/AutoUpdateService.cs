@@ -38,11 +38,16 @@ namespace Drarotro.AutoUpdate.Service
             mStatusManager.CheckUpdates += delegate { mEngine.CheckForUpdates(true); };
             mStatusManager.StartWatching(false);
 
-            mScheduleTimer = new Timer(60000);
+            // One check at a time: the timer is started again when the pass is over.
+            mScheduleTimer = new Timer(60000) { AutoReset = false };
             mScheduleTimer.Elapsed += delegate
             {
-                if (mConfig.ScheduleConfig.IsScheduleActive())
-                    mEngine.CheckForUpdates(true);
+                try
+                {
+                    if (mConfig.ScheduleConfig.IsScheduleActive())
+                        mEngine.CheckForUpdates(true);
+                }
+                finally { mScheduleTimer?.Start(); }
             };
             mScheduleTimer.Start();
         }
@@ -50,6 +55,7 @@ namespace Drarotro.AutoUpdate.Service
         protected override void OnStop()
         {
             mScheduleTimer.Stop();
+            mScheduleTimer = null;
             mEngine.StopEngine();
         }
     }
