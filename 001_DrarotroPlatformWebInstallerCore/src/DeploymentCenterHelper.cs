@@ -30,11 +30,6 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// <returns>The licence ids.</returns>
         public static IEnumerable<string> DecryptLicense(string licenseFile)
         {
-            if (!File.Exists(licenseFile))
-            {
-                throw new FileNotFoundException(licenseFile, licenseFile);
-            }
-
             throw new LicenseManagerException(
                 string.Format(CultureInfo.InvariantCulture, "The licence {0} cannot be read.", licenseFile),
                 new NotSupportedException("The licence format and its key are not part of this source."));
@@ -47,16 +42,6 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// </summary>
         public static void SetProxySettings(XElement modulesConfig, AutoUpdateConfiguration config)
         {
-            if (modulesConfig == null)
-            {
-                throw new ArgumentNullException("modulesConfig");
-            }
-
-            if (config == null)
-            {
-                throw new ArgumentNullException("config");
-            }
-
             if (config.ProxyConfig == null)
             {
                 config.ProxyConfig = new ProxyConfiguration();
@@ -83,13 +68,12 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// </summary>
         public static ICollection<string> GetAlreadyConfiguredModules(AutoUpdateConfiguration config, string family, string line)
         {
-            if (config == null || config.UpdateConfig == null || config.UpdateConfig.Applications == null)
+            if (config.UpdateConfig == null || config.UpdateConfig.Applications == null)
             {
                 return new List<string>();
             }
 
-            ApplicationSetting application = config.UpdateConfig.Applications.Find(
-                a => string.Equals(a.Family, family, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Line, line, StringComparison.OrdinalIgnoreCase));
+            ApplicationSetting application = config.UpdateConfig.Applications.GetApplication(family, line);
             if (application == null || application.Products == null)
             {
                 return new List<string>();
@@ -106,11 +90,6 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// </summary>
         public static void UpdateConfiguration(XContainer modulesConfig, string installLocation, string licensePath, int installType, ref Logger log, ref AutoUpdateConfiguration config, ref FamiliesList families)
         {
-            if (modulesConfig == null)
-            {
-                throw new ArgumentNullException("modulesConfig");
-            }
-
             XElement product = modulesConfig.Descendants("product").First();
             string family = product.Attribute("family").Value;
             string line = product.Attribute("line").Value;

@@ -296,8 +296,7 @@ namespace Drarotro.AutoUpdateClient.Engine
                 {
 
                     communicationServer.SendMessage(null, PRSN.RES_BEFORE_INSTALL, ImportanceEnum.Error, MessageTypeEnum.TotalSteps, lstInstallLog);
-                    // This replaces the list created at the top of the method. It also leaves
-                    // objInstallLog pointing at the last instance built by LoadNewAppsList.
+                    // This replaces the list created at the top of the method.
                     lstInstallLog = LoadNewAppsList(apps);
 
                     //Obter todos os updates por instância
