@@ -244,7 +244,7 @@ namespace Drarotro.AutoUpdate.Engine
 
         /// <summary>
         /// A package whose MD5 matches FileCheckSum is ready to install. Otherwise it is deleted
-        /// and fetched again, from the next server, on the next pass.
+        /// and fetched again on the next pass.
         /// </summary>
         private void mDownloadManager_DownloadComplete(string sProductID, string sReleaseID, string sDownloadID)
         {
@@ -286,7 +286,7 @@ namespace Drarotro.AutoUpdate.Engine
         }
 
         /// <summary>
-        /// A failed download is fetched again, from the next server, on the next pass.
+        /// A failed download is fetched again on the next pass.
         /// </summary>
         private void mDownloadManager_DownloadingErrorOccurred(string sProductID, string sReleaseID, string sDownloadID, Exception ex)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Drarotro.AutoUpdate.Core.Configuration;
@@ -10,7 +9,8 @@ namespace Drarotro.AutoUpdate.Engine.Communication
     {
         /// <summary>
         /// The binding the web service client is built with: basic HTTP (transport security for an
-        /// https address), large enough for the update lists, through the configured proxy.
+        /// https address), large enough for the update lists. The configured proxy reaches it as
+        /// WebRequest.DefaultWebProxy, which the engine sets with its credentials.
         /// </summary>
         public static Binding MakeWSBinding(string name, ProxyConfiguration proxyConfig, string url)
         {
@@ -18,13 +18,6 @@ namespace Drarotro.AutoUpdate.Engine.Communication
             binding.Name = name;
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-
-            if (proxyConfig != null && proxyConfig.Enabled)
-            {
-                binding.UseDefaultWebProxy = false;
-                binding.ProxyAddress = new Uri(proxyConfig.Server + ":" + proxyConfig.Port.ToString(CultureInfo.InvariantCulture));
-                binding.BypassProxyOnLocal = true;
-            }
 
             return binding;
         }

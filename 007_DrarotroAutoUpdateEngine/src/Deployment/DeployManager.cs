@@ -160,8 +160,12 @@ namespace Drarotro.AutoUpdate.Engine.Deployment
             else if (mExitCode != 0)
                 throw new DeployException(string.Format(Resources.RES_DEPLOY_ErrorDuringInstall, mDisplayName, mExitCode));
 
-            if (IniFileAccessHelper.IniReadValue(DeployHelper.WindowsTempFolder + "Setup.Log", "DRAROTRO", "Restart") == "1")
+            // Read once and removed, as 001's ValidateInstallShieldDeploy does, so a later deploy
+            // does not inherit this one's reboot.
+            string drarotroLog = DeployHelper.WindowsTempFolder + "Setup.Log";
+            if (IniFileAccessHelper.IniReadValue(drarotroLog, "DRAROTRO", "Restart") == "1")
                 NeedToReboot = true;
+            File.Delete(drarotroLog);
 
             return false;
         }
@@ -204,7 +208,7 @@ namespace Drarotro.AutoUpdate.Engine.Deployment
                 else
                     lines.Add(line.Replace(tag.Value, string.Empty));
             }
-            File.WriteAllLines(iss, lines);
+            File.WriteAllLines(iss, lines, System.Text.Encoding.GetEncoding(1252));
             return iss;
         }
     }

@@ -25,7 +25,8 @@ namespace Drarotro.Hesiod.DataModel.Communication.Specific
         {
             public UpdatesDataTable() : base("Updates", "ProductID", "ReleaseID", "UpdateType", "ReleaseTypeID", "Family", "Application",
                 "Line", "Major", "Minor", "Revision", "SetupType", "FileCheckSum", "FullName", "InstallOrder", "Cancelled", "CancelledReason",
-                "SeverityType", "FileSize", "ReleaseDate", "InstallationRequired", "ApprovalReasonID") { }
+                "SeverityType", "FileSize", "ReleaseDate", "InstallationRequired", "ApprovalReasonID", "SeverityDesc", "ReleaseReason",
+                "ApprovalReasonText", "FamilyDescription", "LineDescription", "PreApprovedUpdate", "Offline", "AnnouncementText") { }
 
             public void RemoveUpdatesRow(UpdatesRow row)
             {
@@ -80,7 +81,8 @@ namespace Drarotro.Hesiod.DataModel.Communication.Specific
 
         public class UpdateDependenciesDataTable : TypedTable<UpdateDependenciesRow>
         {
-            public UpdateDependenciesDataTable() : base("UpdateDependencies", "ProductID", "ReleaseID", "DepProductID") { }
+            public UpdateDependenciesDataTable() : base("UpdateDependencies", "ProductID", "ReleaseID", "DepProductID", "DepMajor", "DepMinor",
+                "DepRevision", "DepReason", "DepFamily", "DepLine", "DepApplication", "DepFullName") { }
 
             public void RemoveUpdateDependenciesRow(UpdateDependenciesRow row)
             {
