@@ -72,10 +72,9 @@ namespace Drarotro.Tests.AutoUpdateService
                 pass.Start();
                 pass.CheckForUpdates();
 
-                // A console approves what UpdateOUT.xml offers by writing UpdateIN.xml.
-                File.Delete(pass.ConfigFile("UpdateApprovals.xml"));
+                // A console approves what UpdateOUT.xml offers by writing UpdateIN.xml; the watcher's pass installs it.
                 pass.Approve(UserChoiceType.Accept);
-                pass.WaitFor(() => File.Exists(pass.ConfigFile("UpdateApprovals.xml")));
+                pass.WaitFor(() => pass.ConfigFileHolds("UpdateHistory.xml", UpdatePass.ReleaseID));
 
                 Assert.False(File.Exists(pass.ConfigFile("UpdateIN.xml")));
                 Assert.Equal("10.1.0", pass.InstalledVersion);
@@ -119,10 +118,9 @@ namespace Drarotro.Tests.AutoUpdateService
                 pass.Start();
                 pass.CheckForUpdates();
 
-                File.Delete(pass.ConfigFile("UpdateApprovals.xml"));
+                // UpdateIN.xml's Created and Changed events each start a pass, and the next may be rewriting the file, so the wait is for the result.
                 pass.Approve(UserChoiceType.UserRejected);
-                pass.WaitFor(() => File.Exists(pass.ConfigFile("UpdateApprovals.xml")));
-                Assert.Contains(UpdatePass.ReleaseID, File.ReadAllText(pass.ConfigFile("IgnoredUpdates.xml")));
+                pass.WaitFor(() => pass.ConfigFileHolds("IgnoredUpdates.xml", UpdatePass.ReleaseID));
 
                 pass.CheckForUpdates();
                 Assert.DoesNotContain(UpdatePass.ReleaseID, File.ReadAllText(pass.ConfigFile("UpdateOUT.xml")));

@@ -111,6 +111,21 @@ namespace Drarotro.Tests.AutoUpdateService
             return AutoUpdatePath + @"Configuration\" + name;
         }
 
+        /// <summary>
+        /// Whether the configuration file holds the text; a file missing or being written by the service does not.
+        /// </summary>
+        public bool ConfigFileHolds(string name, string text)
+        {
+            try
+            {
+                return File.ReadAllText(ConfigFile(name)).Contains(text);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         public void Start()
         {
             Drarotro.AutoUpdate.Service.AutoUpdateService service = new Drarotro.AutoUpdate.Service.AutoUpdateService();
