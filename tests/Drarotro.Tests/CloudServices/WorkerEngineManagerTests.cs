@@ -34,6 +34,9 @@ namespace Drarotro.Tests.CloudServices
                 { "failing", new WorkerTaskProperties { WorkerTaskImplentation = typeof(AlwaysFailingTask), SleepPeriod = sleepPeriod } }
             });
 
+            // As in a service or console host, the worker's completion (Stoped) goes to the thread pool, not to xunit's
+            // busy test threads.
+            SynchronizationContext.SetSynchronizationContext(null);
             manager.Start();
             Thread.Sleep(50);
             Assert.NotEqual(WorkerStatusEnumeration.Stoped, manager.GetStatus("failing"));
