@@ -8,10 +8,12 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using Microsoft.Win32;
+using Drarotro.AutoUpdate.Core;
 using Drarotro.AutoUpdate.Core.ServiceContracts;
 using Drarotro.AutoUpdateClient.Core;
 using Drarotro.AutoUpdateClient.Engine;
 using Drarotro.Hesiod.Core.Registry;
+using Drarotro.Hesiod.Core.Xaml;
 using Xunit;
 
 namespace Drarotro.Tests.AutoUpdateClient
@@ -125,6 +127,22 @@ namespace Drarotro.Tests.AutoUpdateClient
             WriteFile(Path.Combine(disk1, "Setup.ini"), "[Setup]\n" + setupIni);
             WriteFile(Path.Combine(Path.GetDirectoryName(InstanceIni.Replace('\\', '/')), "ISS", app + ".iss"),
                 "[InstallShield Silent]\nVersion=v7.00\nFile=Response File\n[SdAskDestPath-0]\n<TAG_PATH>\nResult=1\n");
+        }
+
+        /// <summary>
+        /// The server's list (ServerApps.xml on the share) offers the application at 10.0000.0001, with its package.
+        /// </summary>
+        public void OfferNewApplication(string app)
+        {
+            var offered = new ServerAppsList();
+            offered.Add(new ServerApp
+            {
+                Family = Family, Line = Line, App = app, KeyDisk = Family, Version = "10.0000.0001",
+                InstallOrder = 1, FamilyInstallOrder = 1, Visible = true,
+                FamilyDescriptions = Descriptions("ERP"), LineDescriptions = Descriptions("Executive"), ApplicationDescriptions = Descriptions("Payroll"),
+            });
+            XamlLoader<ServerAppsList>.Serialize((Share + @"\WindowsService300\AutoUpdate\Configuration\ServerApps.xml").Replace('\\', '/'), offered);
+            AddPackage(app, "RegistryKey=" + AppKey(app) + "\nVersion=10.0000.0001\n");
         }
 
         public static void WriteFile(string path, string text)

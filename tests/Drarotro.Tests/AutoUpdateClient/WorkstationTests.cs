@@ -12,7 +12,6 @@ using Drarotro.AutoUpdateClient.Core.Configuration;
 using Drarotro.AutoUpdateClient.Core.Static_Helpers;
 using Drarotro.AutoUpdateClient.Engine;
 using Drarotro.Hesiod.Core.Utils;
-using Drarotro.Hesiod.Core.Xaml;
 using Drarotro.Hesiod.DataModel.Communication.Specific;
 using Xunit;
 
@@ -103,15 +102,7 @@ namespace Drarotro.Tests.AutoUpdateClient
         {
             using (var machine = new ClientMachine())
             {
-                var offered = new ServerAppsList();
-                offered.Add(new ServerApp
-                {
-                    Family = machine.Family, Line = ClientMachine.Line, App = "new", KeyDisk = machine.Family, Version = "10.0000.0001",
-                    InstallOrder = 1, FamilyInstallOrder = 1, Visible = true,
-                    FamilyDescriptions = ClientMachine.Descriptions("ERP"), LineDescriptions = ClientMachine.Descriptions("Executive"), ApplicationDescriptions = ClientMachine.Descriptions("Payroll"),
-                });
-                XamlLoader<ServerAppsList>.Serialize((machine.Share + @"\WindowsService300\AutoUpdate\Configuration\ServerApps.xml").Replace('\\', '/'), offered);
-                machine.AddPackage("new", "RegistryKey=" + machine.AppKey("new") + "\nVersion=10.0000.0001\n");
+                machine.OfferNewApplication("new");
 
                 var server = new CommunicationServer { ServiceConfiguration = Config() };
                 var newApps = server.GetNewServerApps(null);

@@ -12,7 +12,6 @@ using Drarotro.AutoUpdate.Core.ServiceContracts;
 using Drarotro.AutoUpdateClient.Core;
 using Drarotro.AutoUpdateClient.Service;
 using Drarotro.Hesiod.Core.Utils;
-using Drarotro.Hesiod.Core.Xaml;
 using Drarotro.Tests.AutoUpdateClient;
 using Xunit;
 using ServiceConfiguration = Drarotro.AutoUpdateClient.Core.Configuration.ServiceConfiguration;
@@ -195,15 +194,7 @@ namespace Drarotro.Tests.AutoUpdateClientService
         {
             using (var machine = new ClientMachine())
             {
-                var offered = new ServerAppsList();
-                offered.Add(new ServerApp
-                {
-                    Family = machine.Family, Line = ClientMachine.Line, App = "new", KeyDisk = machine.Family, Version = "10.0000.0001",
-                    InstallOrder = 1, FamilyInstallOrder = 1, Visible = true,
-                    FamilyDescriptions = ClientMachine.Descriptions("ERP"), LineDescriptions = ClientMachine.Descriptions("Executive"), ApplicationDescriptions = ClientMachine.Descriptions("Payroll"),
-                });
-                XamlLoader<ServerAppsList>.Serialize((machine.Share + @"\WindowsService300\AutoUpdate\Configuration\ServerApps.xml").Replace('\\', '/'), offered);
-                machine.AddPackage("new", "RegistryKey=" + machine.AppKey("new") + "\nVersion=10.0000.0001\n");
+                machine.OfferNewApplication("new");
 
                 using (var service = new RunningService())
                 using (var client = new ServiceClient(service.Port))
