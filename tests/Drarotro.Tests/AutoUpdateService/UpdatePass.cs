@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
@@ -67,7 +65,7 @@ namespace Drarotro.Tests.AutoUpdateService
                 + (packageUrl == null ? "" : " FileSize='10000000'")
                 + " Package='" + (packageUrl ?? "erp.zip") + "' Notes='erp.html' /></Catalogue>");
 
-            DeploymentCenter = new Stubs.DeploymentCenter.Program(Path.Combine(Root, "catalogue.xml"), packages, FreePort(), FreePort());
+            DeploymentCenter = new Stubs.DeploymentCenter.Program(Path.Combine(Root, "catalogue.xml"), packages, AutoUpdateEngine.EngineFolder.FreePort(), AutoUpdateEngine.EngineFolder.FreePort());
             DeploymentCenter.Start();
             Smtp.Start();
             Context.Notifications = new NotificationConfiguration { Server = "127.0.0.1", SMTPPort = Smtp.Port };
@@ -202,15 +200,6 @@ namespace Drarotro.Tests.AutoUpdateService
                 foreach (string name in new[] { "PathSetupN", "FAMILY", "VERSION" })
                     key.DeleteValue(name, false);
             try { Directory.Delete(Root, true); } catch (IOException) { }
-        }
-
-        public static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

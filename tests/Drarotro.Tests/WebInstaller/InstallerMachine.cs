@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using Drarotro.Hesiod.Core.Registry;
@@ -67,7 +65,7 @@ namespace Drarotro.Tests.WebInstaller
             // No reboot pending from an earlier setup (InstallShield's Setup.Log in the temp folder).
             File.Delete(Path.Combine(Path.GetTempPath(), "Setup.Log"));
 
-            DeploymentCenter = new Stubs.DeploymentCenter.Program(Path.Combine(Root, "catalogue.xml"), packages, FreePort(), FreePort());
+            DeploymentCenter = new Stubs.DeploymentCenter.Program(Path.Combine(Root, "catalogue.xml"), packages, AutoUpdateEngine.EngineFolder.FreePort(), AutoUpdateEngine.EngineFolder.FreePort());
             DeploymentCenter.Start();
 
             // Each installed product as its setup registers it: version, folder, package path, install type.
@@ -122,15 +120,6 @@ namespace Drarotro.Tests.WebInstaller
             }
             while (DateTime.Now < end);
             return types;
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

@@ -18,7 +18,7 @@ namespace Drarotro.Tests.WebInstaller
         [Fact]
         public void CheckForNewSetupVersion_ComparesTheServersDateWithTheRunningSetup()
         {
-            int port = InstallerMachine.FreePort();
+            int port = AutoUpdateEngine.EngineFolder.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
