@@ -66,6 +66,8 @@ public static class Seed
         Package(share, clientKey, "app", "10.0000.0002");
         Package(share, clientKey, "new", "10.0000.0001");
 
+        // An earlier run's install of new stays in the instance's key: start from the seeded state.
+        Registry.LocalMachine.DeleteSubKeyTree(clientKey + @"\Applications\erp200\xrp", false);
         Values(appKey, "Application_", "Accounting", "VERSION", "10.0000.0001", "PRODUCTINSTALLDIR", Path.Combine(dir, "erp"));
         Values(clientKey + @"\Applications\erp200\xrp", "Line_", "Executive", "KEYDISK", "erp200", "KEYREG", "erp200");
         Values(clientKey + @"\Applications\erp200", "Family_", "ERP 200");

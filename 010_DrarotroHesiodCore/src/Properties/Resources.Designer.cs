@@ -51,18 +51,14 @@ namespace Drarotro.Hesiod.Core.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &lt; %h1% &gt;
-        ///----------------------------
-        ///The following recipients successfully received this email: 
-        ///&lt; %to% &gt;
-        ///
-        ///&lt; %h1% &gt;
-        ///----------------------------
-        ///The email was not successfully delivered to these recipients: 
-        ///&lt; %cc% &gt;
-        ///
-        ///---------Error MSG---------
-        ///&lt; %Ex% &gt;.
+        ///   Looks up a localized string similar to &lt;html&gt;&lt;body&gt;
+        ///&lt;p&gt;$$WELCOME$$&lt;/p&gt;
+        ///&lt;p&gt;&lt;b&gt;$$SUBJECT$$&lt;/b&gt;&lt;/p&gt;
+        ///&lt;p&gt;$$MESSAGE$$&lt;/p&gt;
+        ///&lt;p&gt;$$COMPANY$$&lt;/p&gt;
+        ///&lt;p&gt;&lt;small&gt;$$DISCLAIMER$$&lt;/small&gt;&lt;/p&gt;
+        ///&lt;p&gt;&lt;small&gt;Sent to $$EMAIL$$.&lt;/small&gt;&lt;/p&gt;
+        ///&lt;/body&gt;&lt;/html&gt;.
         /// </summary>
         internal static string Email_Template {
             get {

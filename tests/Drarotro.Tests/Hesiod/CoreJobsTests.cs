@@ -188,7 +188,10 @@ namespace Drarotro.Tests.Hesiod
             Assert.Contains("<admin@example.test>", rcpt.ToString());
             string message = data.ToString();
             Assert.Contains("ixriren.jpg", message);
-            Assert.Contains("The following recipients successfully received this email", DecodedParts(message));
+            string body = DecodedParts(message);
+            Assert.Contains("KB1 installed", body);
+            Assert.Contains("Under a previously configured notification", body);
+            Assert.DoesNotContain("$$", body);
         }
 
         private static string DecodedParts(string message)
