@@ -257,9 +257,9 @@ namespace Drarotro.Platform.WebInstaller.Core
 
             var installStatusResponse = this.wksManager.GetLatestInstallStatus(null);
 
-            // Only the first status of the first response is read. Each install replaces
-            // RestartNeeded, so only the last app's result is kept.
-            this.RestartNeeded = DeploymentCenterHelper.LogDeploymentCenterClientStatus(this.Log, ((List<ApplicationStatus>)installStatusResponse[0].ApplicationStatus)[0]);
+            // Only the first status of the first response is read. Each install can only turn
+            // RestartNeeded on, so a restart asked for by any app is kept.
+            this.RestartNeeded |= DeploymentCenterHelper.LogDeploymentCenterClientStatus(this.Log, ((List<ApplicationStatus>)installStatusResponse[0].ApplicationStatus)[0]);
           }
         }
       }
@@ -381,12 +381,12 @@ namespace Drarotro.Platform.WebInstaller.Core
       var previouRestartStatus = RestartNeeded;
       var restart = false;
       var installShieldValidation = InstallationHelper.ValidateInstallShieldDeploy(Path.Combine(setupFolder, "IS_setup.Log"), setupReturn, ref restart, out installShieldLogMessage);
-      RestartNeeded = restart;
+      RestartNeeded = RestartNeeded || restart;
       // The generated response file is deleted only after a run that returned; an exception
       // earlier leaves it on disk.
       File.Delete(issFileName);
 
-      ServiceHelper.ShutDownService("DRAROTROWindowsService");
+      ServiceHelper.StartService("DRAROTROWindowsService");
       Log.LogInstallEnd(installShieldValidation, previouRestartStatus != RestartNeeded, appDesc, installShieldLogMessage);
     }
   }
