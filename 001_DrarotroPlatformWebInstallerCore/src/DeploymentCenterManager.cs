@@ -1014,9 +1014,9 @@ namespace Drarotro.Platform.WebInstaller.Core
                 ref restart,
                 out errorDesc);
 
-            // This overwrites RestartNeeded outright, unlike InstallUpdate, so a false here clears
-            // a restart requested earlier.
-            RestartNeeded = restart;
+            // Like InstallUpdate, this only latches RestartNeeded from false to true, so a false here
+            // keeps a restart requested earlier.
+            RestartNeeded = RestartNeeded || restart;
 
             // Remove the Temporary ISS file
             File.Delete(modifiedIssFile);
