@@ -79,10 +79,10 @@ namespace Drarotro.Platform.WebInstaller.Core
                     {
                         File.WriteAllBytes(AppDomain.CurrentDomain.BaseDirectory + @"robocopy.exe", Resources.robocopy);
 
-                        startinfo.Arguments = "/C " + AppDomain.CurrentDomain.BaseDirectory + @"robocopy.exe /W:2  """ +
+                        startinfo.Arguments = @"/C """"" + AppDomain.CurrentDomain.BaseDirectory + @"robocopy.exe"" /W:2  """ +
                                               Path.GetDirectoryName(targetSetupFilePath) + @""" """ +
                                               Path.GetDirectoryName(originalSetupFilePath) + @""" """ + setupFileName +
-                                              @""" & """ + originalSetupFilePath + @"""";
+                                              @""" & """ + originalSetupFilePath + @"""""";
                     }
                     else
                     {
