@@ -64,7 +64,7 @@ namespace Drarotro.Platform.WebInstaller.Core
             // Determine OS Version
             OperatingSystem os = Environment.OSVersion;
 
-            return os.Platform == PlatformID.Win32NT && os.Version.Major == 6 && os.Version.Minor >= 1;
+            return os.Platform == PlatformID.Win32NT && ((os.Version.Major == 6 && os.Version.Minor >= 1) || os.Version.Major > 6);
         }
 
         /// <summary>
