@@ -251,6 +251,7 @@ namespace Drarotro.Core.CloudServices.Workers
                 // returned or threw.
                 status = WorkerStatusEnumeration.Stoped;
                 this.workerTaskImplementation.Dispose();
+                this.workerTaskImplementation = null;
             }
             catch (Exception ex)
             {
@@ -305,9 +306,11 @@ namespace Drarotro.Core.CloudServices.Workers
                     {
                         this.Stop();
                     }
-
-                    this.workerTaskProperties = null;
-                    this.workerTaskImplementation = null;
+                    else
+                    {
+                        this.workerTaskProperties = null;
+                        this.workerTaskImplementation = null;
+                    }
                 }
 
                 this.disposed = true;
