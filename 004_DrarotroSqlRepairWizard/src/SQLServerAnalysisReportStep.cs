@@ -154,9 +154,9 @@ namespace Drarotro.SqlRepair.Wizard
             // lookups assume the id is unique.
             int operationId = int.Parse(vwOperations.GetRowCellValue(e.RowHandle, vwOperations.Columns["operationId"]).ToString());
 
-            // CellValueChanging fires before the editor's new state is committed, so Checked still
-            // holds the old value. Negating it gives the value the user just chose.
-            bool apply = !checkEdit.Checked;
+            // CellValueChanging fires after the editor takes the new state but before it is posted
+            // to the row, so Checked already holds the value the user just chose.
+            bool apply = checkEdit.Checked;
 
             AnalysisOperation operation = SqlEngine.AnalysisOperations.FirstOrDefault(m => m.OperationId == operationId);
             // A missing operation is ignored. The grid cell still changes, so the grid and the

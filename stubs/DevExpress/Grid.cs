@@ -217,7 +217,7 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         /// <summary>
         /// A click on a group row opens or closes it; on an editable check cell it opens a
-        /// CheckEdit holding the old value, raises CellValueChanging with the new one and stores it.
+        /// CheckEdit that already holds the new value, raises CellValueChanging with it and stores it.
         /// </summary>
         internal void ClickCell(int rowIndex, int columnIndex)
         {
@@ -233,7 +233,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             GridColumn column = shown[columnIndex];
             if (!(column.ColumnEdit is RepositoryItemCheckEdit) || !column.OptionsColumn.AllowEdit) return;
             bool value = !true.Equals(GetRowCellValue(handle, column));
-            ActiveEditor = new CheckEdit { Checked = !value };
+            ActiveEditor = new CheckEdit { Checked = value };
             CellValueChanging?.Invoke(this, new CellValueChangedEventArgs(handle, column, value));
             SetRowCellValue(handle, column.FieldName, value);
             ActiveEditor = null;
