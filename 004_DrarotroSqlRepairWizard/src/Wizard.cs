@@ -213,10 +213,10 @@ namespace Drarotro.SqlRepair.Wizard
 
                 if (ExecutingThread != null)
                 {
-                    // A live worker is aborted even if the user answered "No", and the wizard then
+                    // A live worker is aborted only if the user answered "Yes", and the wizard then
                     // returns to instance selection instead of closing. DashAnimationThread is
                     // assumed to be set whenever ExecutingThread is alive.
-                    if (ExecutingThread.IsAlive == true)
+                    if (ExecutingThread.IsAlive == true && confirm == true)
                     {
                         ExecutingThread.Abort();
                         DashAnimationThread.Abort();
