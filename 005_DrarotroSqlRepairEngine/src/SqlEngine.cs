@@ -470,7 +470,7 @@ namespace Drarotro.SqlRepair.Engine
             res.Close();
 
             var query = "";
-            // The memory column differs by version: bytes on 9 and 10, KB on 11 and 12. Both forms
+            // The memory column differs by version: bytes on 9 and 10, KB on 11 and later. Both forms
             // are converted to MB.
             switch (_sqlInfo.ProductVersion[0])
             {
@@ -480,6 +480,7 @@ namespace Drarotro.SqlRepair.Engine
                     break;
                 case "11":
                 case "12":
+                default:
                     query = "SELECT cpu_count AS [LogicalCPUCount], hyperthread_ratio AS [HyperthreadRatio], cpu_count/hyperthread_ratio AS [PhysicalCPUCount], physical_memory_kb/1024 AS [PhysicalMemory] FROM sys.dm_os_sys_info";
                     break;
             }

@@ -119,6 +119,14 @@ namespace Drarotro.Tests.SqlRepair
             Assert.Contains("DatabaseConfiguration master  110 -> 100", proposed);
         }
 
+        [Fact]
+        public void InitContext_OnVersion13_ReadsMemoryInKbAndTargetsCompatibility130()
+        {
+            _server.Model.Properties["ProductVersion"] = "13.0.5026.0";
+
+            Assert.Contains("DatabaseConfiguration ERP  100 -> 130", Analyse(_cs));
+        }
+
         /// <summary>A server on this machine takes its CPU figures from WMI, which Mono does not
         /// implement: the job is followed to that call.</summary>
         [Fact]
