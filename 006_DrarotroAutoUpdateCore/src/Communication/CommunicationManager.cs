@@ -333,9 +333,11 @@ namespace Drarotro.AutoUpdate.Core.Communication
 
                 if (File.Exists(updatesHistoryFile))
                 {
-                    // Constraints stay on here, so a history that needs the deduplication in
-                    // GetUpdateHistory can make this read throw.
+                    // Constraints are switched off so a history with duplicate rows can load; the
+                    // duplicates are removed just below.
+                    updateHistory.EnforceConstraints = false;
                     updateHistory.ReadXml(updatesHistoryFile, XmlReadMode.IgnoreSchema);
+                    RemoveDuplicateRows(ref updateHistory);
 				}
 
                 return updateHistory.Update.Select("ReleaseTypeID = '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C'", "ReleaseDate DESC");
