@@ -119,9 +119,9 @@ namespace Drarotro.AutoUpdate.Core.Communication
 		{
             try
             {
-                // Only the folder is checked; a missing status.xml inside an existing folder is
-                // left to Deserialize.
-                if (System.IO.Directory.Exists(Path.GetDirectoryName(path + STATUSFILE)))
+                // The status file itself is checked; when it is missing the Unknown status is
+                // returned.
+                if (System.IO.File.Exists(path + STATUSFILE))
                 {
                     string[] config = { "Drarotro.AutoUpdate.Core.Communication" };
                     return XamlLoader<Status>.Deserialize(path + STATUSFILE, config);
