@@ -414,9 +414,8 @@ namespace Drarotro.AutoUpdate.Core.Configuration
 
                 #region Applications
 
-                // The count is read before UpdateConfig is checked for null below, so a file
-                // without UpdateConfig throws here and is reported as a load error.
-                if (Config.UpdateConfig.Applications.Count > 0)
+                // A file without UpdateConfig has no applications to migrate, so this is skipped.
+                if (Config.UpdateConfig != null && Config.UpdateConfig.Applications.Count > 0)
                 {
                     //Se a licença não existir, cria a lista.
                     if (Config.Licenses == null)
