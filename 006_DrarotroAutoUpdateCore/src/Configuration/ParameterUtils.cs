@@ -508,14 +508,13 @@ namespace Drarotro.AutoUpdate.Core.Configuration
                     if ((bool)p["VisibleInInterface"])
                     {
                         // A parameter with no list values was drawn as a text box. This lookup
-                        // filters only by ParameterID, while drawing also filtered by Family, Line
-                        // and Application. A value row from another family can therefore make a
-                        // text-box parameter be read as a combo.
-                        if (FamiliesList.ProductParameterValues.Select(string.Format("ParameterID = '{0}'", p["ParameterID"].ToString())).Length == 0)
+                        // filters by ParameterID, Family, Line and Application, as drawing does.
+                        if (FamiliesList.ProductParameterValues.Select(string.Format("ParameterID = '{0}' AND Family = '{1}' AND Line = '{2}' AND Application = '{3}'", p["ParameterID"].ToString(), p["Family"].ToString(), p["Line"].ToString(), p["Application"].ToString())).Length == 0)
                         {
                             // If this text box was never drawn, because ParameterValidated failed,
-                            // the lookup returns null and the next line throws.
+                            // the DefaultValue is used.
                             TextBox t = (TextBox)ControlContainer.Controls["txt" + p["ParameterID"].ToString()];
+                            if (t == null) { p["SelectedValue"] = p["DefaultValue"].ToString(); continue; }
                             p["SelectedValue"] = t.Text;
 
                             // For masked parameters, register in config file , not * length
@@ -607,7 +606,7 @@ namespace Drarotro.AutoUpdate.Core.Configuration
             {
                 if (FamiliesList.ProductParameters.Select(string.Format("Family = '{0}' AND Line = '{1}' AND ParameterID = 'TAG_PATH'", SelectedFamily, SelectedLine)).Length != 0)
                 {
-                    if (FamiliesList.ProductParameterValues.Select(string.Format("Family = '{0}' AND Line = '{1}' AND ParameterID = 'SERVER_SHARE'", SelectedFamily, SelectedLine)).Length == 0)
+                    if (FamiliesList.ProductParameters.Select(string.Format("Family = '{0}' AND Line = '{1}' AND ParameterID = 'SERVER_SHARE'", SelectedFamily, SelectedLine)).Length == 0)
                     {
                         FamiliesList.ProductParameters.AddProductParametersRow(Guid.NewGuid().ToString(), "SERVER_SHARE", SelectedFamily, SelectedLine, "", "", "", Properties.Resources.RES_ServerShare, "", "", true, 99, "");
                         FamiliesList.ParameterScope.AddParameterScopeRow("SERVER_SHARE", SelectedFamily, SelectedLine, "", "Rede");
