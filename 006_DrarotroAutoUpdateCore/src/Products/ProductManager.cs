@@ -273,9 +273,9 @@ namespace Drarotro.AutoUpdate.Core.Products
 
                 var fams = families.ToList<string>();
                 List<string> SortedFamilies = new List<string>();
-                // Sorting only runs when ServerApps.xml already exists; it reads updateList, so
-                // that list must have loaded too.
-                if (File.Exists(appsListFile))
+                // Sorting only runs when ServerApps.xml already exists and updateList has loaded,
+                // since it reads that list.
+                if (File.Exists(appsListFile) && updateList != null)
                 {
                     foreach (string fam in fams)
                     {
@@ -482,8 +482,8 @@ namespace Drarotro.AutoUpdate.Core.Products
 
         /// <summary>
         /// Each pass moves families whose dependencies are already sorted or absent from the
-        /// pending set. Recursion ends only when the pending list empties, so a dependency cycle
-        /// never finishes.
+        /// pending set. Recursion ends when the pending list empties or a pass moves nothing; the
+        /// families left, such as a dependency cycle, are then appended in their current order.
         /// </summary>
         private void SortFamilies(FamiliesList familiesList, List<string> sortedFamilies, List<string> families)
         {
@@ -492,32 +492,40 @@ namespace Drarotro.AutoUpdate.Core.Products
                 return;
             }
 
+            int pendingCount = families.Count;
+
             // The loop runs over a copy because families is changed inside it.
             foreach (string fam in families.ToList<string>())
             {
                 DataRow[] dependencies = familiesList.ApplicationDependencies.Select(string.Format("Family = '{0}' And DependentFamily <> Family", fam));
+                bool waiting = false;
                 foreach (DataRow rowDep in dependencies)
                 {
-                    // A dependency outside the pending set is treated as satisfied; the same
-                    // family can be appended once per such row.
+                    // A dependency outside the pending set is treated as satisfied.
                     if (!families.Contains(rowDep["DependentFamily"].ToString()))
                     {
-                        families.Remove(fam);
-                        sortedFamilies.Add(fam);
                         continue;
                     }
 
                     if (sortedFamilies.Contains(rowDep["DependentFamily"].ToString()))
                     {
-                        if (!sortedFamilies.Contains(fam))
-                        {
-                            families.Remove(fam);
-                            sortedFamilies.Add(fam);
-                        }
-
                         continue;
                     }
+
+                    waiting = true;
                 }
+
+                if (!waiting && !sortedFamilies.Contains(fam))
+                {
+                    families.Remove(fam);
+                    sortedFamilies.Add(fam);
+                }
+            }
+
+            if (families.Count == pendingCount)
+            {
+                sortedFamilies.AddRange(families);
+                return;
             }
 
             SortFamilies(familiesList, sortedFamilies, families);

@@ -12,6 +12,7 @@ using Drarotro.AutoUpdate.Core.Products;
 using Drarotro.Hesiod.Core.Configuration;
 using Drarotro.Hesiod.Core.RecurrenceCalendar;
 using Drarotro.Hesiod.Core.Xaml;
+using Drarotro.Hesiod.DataModel.Communication.Specific;
 using Xunit;
 
 namespace Drarotro.Tests.AutoUpdateCore
@@ -90,11 +91,36 @@ namespace Drarotro.Tests.AutoUpdateCore
         }
 
         [Fact]
+        public void DumpServerAppsList_ListsFamiliesThatDependOnEachOther()
+        {
+            using (var m = new ServerMachine())
+            {
+                string configuration = Path.Combine(m.Root, "Configuration");
+                Directory.CreateDirectory(configuration);
+                var newApplications = new FamiliesList();
+                newApplications.Families.Rows.Add("CRM100", "LE", "CRM", "Executive");
+                newApplications.Families.Rows.Add("HR100", "LE", "HR", "Executive");
+                newApplications.ApplicationDependencies.Rows.Add("CRM100", "APP", "HR100", "APP");
+                newApplications.ApplicationDependencies.Rows.Add("HR100", "APP", "CRM100", "APP");
+                newApplications.WriteXml(Path.Combine(configuration, "NewApplicationsList.xml"));
+                // ServerApps.xml of an earlier dump turns the family sorting on.
+                new ProductManager().DumpServerAppsList();
+
+                new ProductManager().DumpServerAppsList();
+
+                var apps = XamlLoader<ServerAppsList>.Deserialize(Path.Combine(configuration, "ServerApps.xml"), new[] { "Drarotro.AutoUpdate.Core" });
+                Assert.Equal(0, Assert.Single(apps).FamilyInstallOrder);
+            }
+        }
+
+        [Fact]
         public void ReportStatus_WritesStatusXml_ThatGetStatusReportReadsBack()
         {
             using (var m = new ServerMachine())
             {
                 var manager = new StatusManager(m.Root);
+                Directory.CreateDirectory(Path.Combine(m.Root, "Configuration"));
+                Assert.Equal(AutoUpdateStatus.Unknown, manager.GetStatusReport().State);
 
                 manager.ReportStatus(new Status(AutoUpdateStatus.ShowWarning, "No licence", 1, 2, "25/12/2020 14:30:05"));
 
