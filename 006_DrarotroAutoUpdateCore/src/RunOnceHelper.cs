@@ -118,9 +118,8 @@ namespace Drarotro.AutoUpdate.Core
                 {
                     // Commands containing the installer name are split into executable path and
                     // arguments; the arguments are only what follows the first "setup.exe " with a
-                    // trailing space, and a command without it has no second part and is skipped
-                    // by the catch.
-                    if (op.Value.Contains("setup.exe"))
+                    // trailing space, and a command without it is run as a plain command line.
+                    if (op.Value.Contains("setup.exe "))
                     {
                         var splitted = op.Value.Split(new[] { "setup.exe " }, StringSplitOptions.None);
                         // When impersonation is active the installer runs under that identity;
