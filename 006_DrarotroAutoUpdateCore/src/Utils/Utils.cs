@@ -63,7 +63,7 @@ namespace Drarotro.AutoUpdate.Core.Utils
 
         /// <summary>
         /// Starts a process without a window and does not wait for it; standard output is
-        /// redirected but never read, so a chatty child can block once the pipe fills. Empty
+        /// redirected and drained in the background, and its content is discarded. Empty
         /// arguments or working directory keep the defaults.
         /// </summary>
         public static void ExecuteProcess(string binaryFilename, string arguments = "", string workingDirectory = "")
@@ -90,6 +90,7 @@ namespace Drarotro.AutoUpdate.Core.Utils
             try
             {
                 process.Start();
+                process.BeginOutputReadLine();
             }
             catch
             {
