@@ -78,7 +78,7 @@ namespace Drarotro.AutoUpdate.Engine.Communication
         public Hesiod.DataModel.Communication.Specific.FamiliesList GetAvailableApplications(List<string> licenseIds, AutoUpdateConfiguration autoUpdateConfig)
         {
             // Uses its own local client built from the passed configuration rather than the shared
-            // field, so the shared connection state is untouched; this client is not closed here.
+            // field, so the shared connection state is untouched; this client is closed before returning.
             WebService.AutoUpdateClient webService = new WebService.AutoUpdateClient(AutoUpdateServiceUtils.MakeWSBinding(
                                                             "WSHttpBinding_IAutoUpdate", 
                                                             autoUpdateConfig.ProxyConfig, 
@@ -93,7 +93,8 @@ namespace Drarotro.AutoUpdate.Engine.Communication
 
             string response = rh.MakeXmlRequest();
             Hesiod.DataModel.Communication.Specific.FamiliesList f = XmlLoader<Hesiod.DataModel.Communication.Specific.FamiliesList>.DeserializeXml(webService.Request(response));
-            
+            webService.Close();
+
             return f;
         }
 
