@@ -100,7 +100,10 @@ namespace Drarotro.AutoUpdate.Engine
                                                         {
                                                             try
                                                             {
-                                                                updates.Updates.RemoveUpdatesRow((UpdateAuthorization.UpdatesRow)depSiblingRow);
+                                                                foreach (UpdateAuthorization.UpdatesRow authRow in updates.Updates.Select(string.Format("ProductID = '{0}' AND ReleaseID = '{1}'", depSiblingRow["ProductID"].ToString(), depSiblingRow["ReleaseID"].ToString())))
+                                                                {
+                                                                    updates.Updates.RemoveUpdatesRow(authRow);
+                                                                }
                                                             }
                                                             catch (Exception)
                                                             {
@@ -397,7 +400,7 @@ namespace Drarotro.AutoUpdate.Engine
                             {
                                 if (OfflineMode)
                                 {
-                                    if (releaseRow["Offline"] != null && (bool)releaseRow["Offline"])
+                                    if (releaseRow["Offline"] != null && releaseRow["Offline"] != DBNull.Value && (bool)releaseRow["Offline"])
                                     {
                                         DeployRelease(releaseRow, statusRow);
                                         isDeployed = true;
