@@ -269,7 +269,7 @@ namespace Drarotro.AutoUpdate.Engine
                     else
                     {
                         deployError = string.Format(Resources.RES_WarningEvent, deployError, warning, Environment.NewLine, logPath);
-                        fileedDeployError = string.Format("{0}- {1}{2}{3}{2}{2}", fileedDeployError, warning, Environment.NewLine, File.ReadAllText(logPath));
+                        fileedDeployError = string.Format("{0}- {1}{2}{3}{2}{2}", fileedDeployError, warning, Environment.NewLine, File.Exists(logPath) ? File.ReadAllText(logPath) : string.Empty);
                     }
                 }
 
