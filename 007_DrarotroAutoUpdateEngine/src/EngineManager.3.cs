@@ -209,7 +209,7 @@ namespace Drarotro.AutoUpdate.Engine
                                                                           updateRoww["SetupType"].ToString(),
                                                                           updateRoww["SeverityType"].ToString(),
                                                                           updateRoww["SeverityDesc"].ToString(),
-                                                                          Convert.ToDecimal(updateRoww["FileSize"]),
+                                                                          string.IsNullOrEmpty(updateRoww["FileSize"].ToString()) ? 0 : Convert.ToDecimal(updateRoww["FileSize"]),
                                                                           (DateTime)updateRoww["ReleaseDate"],
                                                                           updateRoww["ReleaseReason"].ToString(),
                                                                           Convert.ToInt32(UserChoiceType.NotChoosed),

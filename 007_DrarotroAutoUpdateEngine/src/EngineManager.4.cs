@@ -504,6 +504,9 @@ namespace Drarotro.AutoUpdate.Engine
         {
             lock (mUpdatesList)
             {
+                // A release without a status row has nothing to refresh.
+                if (mUpdatesList.UpdateStatus.FindByProductIDReleaseID(sProductID, sReleaseID) == null)
+                    return;
                 if (mClientUpdating)
                 {
                     DataRow rowUpdate = mUpdatesList.UpdateStatus.FindByProductIDReleaseID(sProductID, sReleaseID);

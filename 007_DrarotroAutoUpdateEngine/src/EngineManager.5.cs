@@ -127,8 +127,10 @@ namespace Drarotro.AutoUpdate.Engine
                                     // it and ends the pass.
                                     oUpdateServer = mUpdatesList.UpdateServers.Select("ProductID = '" + drUpdate["ProductID"].ToString() + "' AND ReleaseID = '" + drUpdate["ReleaseID"] + "'", "Order ASC")[0];
 
-                                    // NotesFile and NotesURL are written before the null check on
-                                    // the status row, so they rely on the row existing.
+                                    // NotesFile and NotesURL are written only when the status row
+                                    // exists.
+                                    if (drUpdateStatus == null)
+                                        continue;
                                     drUpdateStatus["NotesFile"] = sDownloadFolder + Path.GetFileName(oUpdateServer["PackageNotes"].ToString());
                                     drUpdateStatus["NotesURL"] = oUpdateServer["PackageNotes"].ToString();
                                     if ((drUpdateStatus != null) && Convert.ToInt32(drUpdateStatus["Status"]) == Convert.ToInt32(UpdateStatus.DownloadWaiting))
@@ -244,6 +246,8 @@ namespace Drarotro.AutoUpdate.Engine
                                     // throws at [0] and ends the pass through the outer catch.
                                     oUpdateServer = mUpdatesList.UpdateServers.Select("ProductID = '" + drUpdate["ProductID"].ToString() + "' AND ReleaseID = '" + drUpdate["ReleaseID"] + "'", "Order ASC")[0];
 
+                                    if (drUpdateStatus == null)
+                                        continue;
                                     drUpdateStatus["NotesFile"] = sDownloadFolder + Path.GetFileName(oUpdateServer["PackageNotes"].ToString());
                                     drUpdateStatus["NotesURL"] = oUpdateServer["PackageNotes"].ToString();
                                     if ((drUpdateStatus != null) && Convert.ToInt32(drUpdateStatus["Status"]) == Convert.ToInt32(UpdateStatus.DownloadWaiting))
@@ -599,7 +603,7 @@ namespace Drarotro.AutoUpdate.Engine
                                                                                     rowUpdate["ReleaseID"].ToString(), 
                                                                                     drServers[iNextServer]["ServerID"].ToString());
                         rowUpdateStatus["Status"] = UpdateStatus.DownloadRunning;
-                        oDownloader.FileSize = Convert.ToInt64(rowUpdate["FileSize"]);
+                        oDownloader.FileSize = string.IsNullOrEmpty(rowUpdate["FileSize"].ToString()) ? 0 : Convert.ToInt64(rowUpdate["FileSize"]);
                         if (blnFileExists == false)
                         {
                             bDownloadComplete = oDownloader.Download(rowUpdate["ProductID"].ToString(), rowUpdate["ReleaseID"].ToString(), 
