@@ -130,8 +130,8 @@ namespace Drarotro.AutoUpdate.Engine.Requisit
 
 
         /// <summary>
-        /// Any exception, such as an unknown hive, a bad version string or a value that is not a
-        /// string, ends as false rather than reaching the caller.
+        /// Any exception, such as an unknown hive or a bad version string, ends as false rather
+        /// than reaching the caller.
         /// </summary>
         public override bool Validate()
         {
@@ -185,9 +185,9 @@ namespace Drarotro.AutoUpdate.Engine.Requisit
                             return false;
                         }
 
-                        // The cast requires a string value. A DWORD or binary value throws here
-                        // and the test returns false.
-                        string tmpvalue = (string)keyvalue.GetValue(registryValueName, cNOTFOUND);
+                        // A value that is not a string is converted to text, so a DWORD reads as
+                        // its invariant decimal digits.
+                        string tmpvalue = Convert.ToString(keyvalue.GetValue(registryValueName, cNOTFOUND), CultureInfo.InvariantCulture);
 
                         string testmethod = mMethod.ToUpper();
                         switch (testmethod)
