@@ -100,13 +100,14 @@ namespace Drarotro.AutoUpdateClient.Core
                     IniFileAccessHelper.IniWriteValue(iniFile, "AUC_" + machineName, "LastPing", serialized);
                 }
 
-                // This call sits only on the success path. When an exception is thrown, the catch
-                // logs it and impersonation is not ended here.
+                // This call covers the success path. When an exception is thrown, the catch
+                // logs it and ends impersonation there.
                 ImpersonationProxy.EndImpersonateStoredUser();
             }
             catch (Exception ex)
             {
                 LogHandler.UnhandledError("Ixriren Deployment Center Client v3.0", "", ex);
+                ImpersonationProxy.EndImpersonateStoredUser();
             }
         }
 
@@ -952,7 +953,7 @@ namespace Drarotro.AutoUpdateClient.Core
             List<string> languages = GetSupportedLanguages();
             appDef.FamilyDescription = new Dictionary<string, string>();
             appDef.LineDescription = new Dictionary<string, string>();
-            foreach (string lang in languages)
+            foreach (string lang in languages.Union(new[] { LCID }))
             {
                 appDef.FamilyDescription.Add(lang, "Windows Service v3.0");
                 appDef.LineDescription.Add(lang, "Executive");
@@ -1014,7 +1015,7 @@ namespace Drarotro.AutoUpdateClient.Core
             List<string> languages = GetSupportedLanguages();
             appDef.FamilyDescription = new Dictionary<string, string>();
             appDef.LineDescription = new Dictionary<string, string>();
-            foreach (string lang in languages)
+            foreach (string lang in languages.Union(new[] { LCID }))
             {
                 appDef.FamilyDescription.Add(lang, "Windows Service v3.0");
                 appDef.LineDescription.Add(lang, "Executive");
