@@ -105,7 +105,7 @@ namespace Drarotro.AutoUpdateClient.Core
         }
 
         /// <summary>
-        /// Kills every process whose name starts with the given name after its last four characters
+        /// Kills every process whose name equals the given name after its last four characters
         /// are dropped.
         /// </summary>
         public static bool FindAndKillProcess(string name)
@@ -117,9 +117,9 @@ namespace Drarotro.AutoUpdateClient.Core
 
             foreach (Process clsProcess in Process.GetProcesses())
             {
-                // Prefix match, so "app.exe" also kills "application"; a failed Kill throws and
+                // Exact, case-insensitive name match; a failed Kill throws and
                 // stops the loop.
-                if (clsProcess.ProcessName.StartsWith(name, StringComparison.InvariantCultureIgnoreCase))
+                if (clsProcess.ProcessName.Equals(name, StringComparison.InvariantCultureIgnoreCase))
                 {
                     clsProcess.Kill();
                     returnResult = true;
