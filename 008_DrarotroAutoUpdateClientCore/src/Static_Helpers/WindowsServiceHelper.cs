@@ -19,6 +19,8 @@ namespace Drarotro.AutoUpdateClient.Core.Static_Helpers
                     service.Stop();
 
                     runningServices.Add(svcName);
+
+                    service.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
             catch (System.Exception)
