@@ -42,7 +42,7 @@ namespace Drarotro.Hesiod.Core.HelpCenter
             // The search text is added only when given; an empty string is later dropped by
             // BuildUri anyway.
             if (strSearch != null)
-                query.Add(new NameValueCollection { { "search_text", HttpUtility.UrlEncode(strSearch ?? "") } });
+                query.Add(new NameValueCollection { { "search_text", strSearch ?? "" } });
 
             return BuildUri(helpCenterBaseUrl, query);
         }
