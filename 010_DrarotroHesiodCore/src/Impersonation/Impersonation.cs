@@ -82,9 +82,10 @@ namespace Drarotro.Hesiod.Core.Impersonation
                 // method's own (domain, user, password). LocalAccess is false here, so the logon
                 // uses LOGON32_LOGON_NEW_CREDENTIALS.
                 BeginImpersonateGivenUser(pDomain, pPassword, pUser, false);
-                // Undoes the context pushed just above. The token stays in CurrentAccessToken
-                // until DestroyImpersonationContext closes it.
+                // Undoes the context pushed just above. DestroyImpersonationContext then closes
+                // the token and clears the cached handles.
                 EndImpersonateStoredUser();
+                DestroyImpersonationContext();
             }
             catch (Exception ex)
             {
@@ -119,11 +120,17 @@ namespace Drarotro.Hesiod.Core.Impersonation
                 // characters.
                 BeginImpersonateGivenUser(pDomain, pPassword, pUser, LocalAccess);
 
-                // Test access
-                File.Open(path, FileMode.Open).Dispose();
-
-                // Release Impersonation
-                EndImpersonateStoredUser();
+                try
+                {
+                    // Test access
+                    File.Open(path, FileMode.Open).Dispose();
+                }
+                finally
+                {
+                    // Release Impersonation
+                    EndImpersonateStoredUser();
+                    DestroyImpersonationContext();
+                }
             }
             catch (Exception ex)
             {
