@@ -27,7 +27,7 @@ namespace Drarotro.Hesiod.Core.KnowledgeBase
             var queryString = new NameValueCollection
             {
                 {"helptopicid", intTopicoAjuda.ToString()},
-                {"search_text", HttpUtility.UrlEncode(strSearch??"")},
+                {"search_text", strSearch??""},
                 {"prod", "v10"},
                 {"lang", lang}
             };
