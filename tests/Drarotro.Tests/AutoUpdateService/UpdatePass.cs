@@ -70,25 +70,28 @@ namespace Drarotro.Tests.AutoUpdateService
             Smtp.Start();
             Context.Notifications = new NotificationConfiguration { Server = "127.0.0.1", SMTPPort = Smtp.Port };
 
-            // The registry the service reads: the platform with the INI file it unlocks, its own key, the installed product.
+            // The registry the service reads: the platform with the INI file it unlocks, its own key, the installed product; written to disk at once, as a key another test deleted is read back from there.
             File.WriteAllText(Path.Combine(Root, "setup.ini"), "[Servidor]\r\nWorkstationsLockedByService=1\r\n");
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryProxy.PwsRegistryKeyPath))
             {
                 key.SetValue("PathSetupN", Path.Combine(Root, "setup.ini"));
                 key.SetValue("FAMILY", "AWS300");
                 key.SetValue("VERSION", "3.0.0");
+                key.Flush();
             }
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryProxy.ServicesRegKeyPath + @"\Ixriren AutoUpdate"))
             {
                 key.SetValue("PATH", AutoUpdatePath);
                 key.SetValue("AUTOUPDATEURL", DeploymentCenter.ServiceUrl);
                 key.SetValue("VERSION", "3.0.0");
+                key.Flush();
             }
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ProductKey))
             {
                 key.SetValue("VERSION", "10.0.0");
                 key.SetValue("INSTALLTYPE", "1");
                 key.SetValue("PRODUCTINSTALLDIR", Path.Combine(Root, "ERP"));
+                key.Flush();
             }
 
             Registry.LocalMachine.CreateSubKey(Drarotro.AutoUpdate.Core.GlobalConst.cRUNONCEKEY).Close();
