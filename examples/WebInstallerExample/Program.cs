@@ -1,4 +1,4 @@
-// Example of the web installer core (001): installs the ERP module's update from the Deployment
+// Example of the web installer core (Drarotro.Platform.WebInstaller.Core): installs the ERP module's update from the Deployment
 // Center stand-in, as the web installer (not part of this source) drives DeploymentCenterManager.
 //   WebInstallerExample.exe WORKDIR LICENCEID [LICENCEID ...]
 // WORKDIR receives the demo machine: the AutoUpdate folder, downloads and install folder. The

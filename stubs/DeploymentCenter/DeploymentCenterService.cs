@@ -1,5 +1,5 @@
 // STAND-IN for the Deployment Center web service: the IAutoUpdate contract's Request operation
-// that 007's WebServiceManager calls. Each RequestType is answered from the catalogue data file
+// that Drarotro.AutoUpdate.Engine's WebServiceManager calls. Each RequestType is answered from the catalogue data file
 // (Sample/Catalogue.xml shows the form): its Families and Applications elements become the
 // FamiliesList, its Updates elements (one per release) the UpdateList, with the release's
 // package and notes served by PackageServer. Download and installation notifications are

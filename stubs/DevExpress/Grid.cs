@@ -1,4 +1,4 @@
-// STAND-IN for the DevExpress XtraGrid types that 004's report step uses (GridControl, GridView,
+// STAND-IN for the DevExpress XtraGrid types that Drarotro.SqlRepair.Wizard's report step uses (GridControl, GridView,
 // GridColumn, sort info, hit info, cell and menu events). DevExpress is not served by any registry;
 // this grid is a WinForms DataGridView that shows a DataTable grouped by the view's first GroupCount
 // sort columns, with expandable group rows, check-box columns, the row menu and cell tool tips. Only

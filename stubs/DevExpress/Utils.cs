@@ -1,5 +1,5 @@
 // STAND-IN for the DevExpress.Utils types (DefaultBoolean, the default tool-tip controller, the grid
-// menu items) that 004's report step uses. DevExpress is not served by any registry; these are
+// menu items) that Drarotro.SqlRepair.Wizard's report step uses. DevExpress is not served by any registry; these are
 // written on WinForms, with only the members the report step and its Designer call.
 using System;
 using System.Collections.Generic;

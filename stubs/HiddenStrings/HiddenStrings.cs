@@ -1,4 +1,4 @@
-// STAND-IN for the obfuscator's runtime that 003_Security calls (CallerGuard, ConstantsHolder,
+// STAND-IN for the obfuscator's runtime that Drarotro.Cloud.Security calls (CallerGuard, ConstantsHolder,
 // CallerAuthorizer). The strings and the certificate it hides are not part of this source, so
 // nothing is decoded here: every call throws NotSupportedException.
 using System;

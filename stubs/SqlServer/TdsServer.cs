@@ -1,4 +1,4 @@
-// STAND-IN for Microsoft SQL Server, as the SQL repair engine (005, SqlEngine) reaches it through
+// STAND-IN for Microsoft SQL Server, as the SQL repair engine (Drarotro.SqlRepair.Engine's SqlEngine) reaches it through
 // System.Data.SqlClient: a TDS 7.4 listener on 127.0.0.1 that answers PRELOGIN without encryption,
 // logs in the one SQL user of its data file (wrong user or password: error 18456) and runs SQL
 // batches against the model in Model.cs.

@@ -1,5 +1,5 @@
 // STAND-IN for the unzip.exe that the auto-update service ships in its Packaging folder and that
-// 006's Zip.Extract runs as: unzip.exe -x -qq -o "ARCHIVE" -d "FOLDER". It extracts ARCHIVE into
+// Drarotro.AutoUpdate.Core's Zip.Extract runs as: unzip.exe -x -qq -o "ARCHIVE" -d "FOLDER". It extracts ARCHIVE into
 // FOLDER, overwriting files already there; exit code 0 on success, 9 when the archive is missing
 // (as Info-ZIP's unzip), 1 on any other error.
 using System;

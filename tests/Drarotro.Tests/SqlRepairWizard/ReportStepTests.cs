@@ -17,7 +17,7 @@ namespace Drarotro.Tests.SqlRepairWizard
     /// <summary>
     /// The report step (4) after a real analysis against the SQL Server stand-in. Steps 3 and 5
     /// take their connection string from the chosen ERP instance, and no instance can exist here
-    /// (its lookup runs through 003's hidden strings); their jobs are run with a connection string
+    /// (its lookup runs through Drarotro.Cloud.Security's hidden strings); their jobs are run with a connection string
     /// of the form an instance carries, through the steps' own Execute.
     /// </summary>
     [Collection("SqlEngine")]

@@ -38,7 +38,7 @@ namespace Drarotro.Tests.SqlRepairWizard
                 var next = (Button)wizard.Controls["btnNext"];
                 next.PerformClick();
                 Control step = wizard.Controls["pnlContent"].Controls[0];
-                // The instance lookup runs through 003's hidden strings, which this source lacks.
+                // The instance lookup runs through Drarotro.Cloud.Security's hidden strings, which this source lacks.
                 Assert.Contains(step.Controls.OfType<Label>(), l => l.Text == "No DRAROTRO ERP instance was found on this computer.");
 
                 // Next warns in a message box; the timer closes it from inside its modal loop.

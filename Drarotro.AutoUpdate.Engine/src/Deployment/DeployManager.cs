@@ -160,7 +160,7 @@ namespace Drarotro.AutoUpdate.Engine.Deployment
             else if (mExitCode != 0)
                 throw new DeployException(string.Format(Resources.RES_DEPLOY_ErrorDuringInstall, mDisplayName, mExitCode));
 
-            // Read once and removed, as 001's ValidateInstallShieldDeploy does, so a later deploy
+            // Read once and removed, as Drarotro.Platform.WebInstaller.Core's ValidateInstallShieldDeploy does, so a later deploy
             // does not inherit this one's reboot.
             string drarotroLog = DeployHelper.WindowsTempFolder + "Setup.Log";
             if (IniFileAccessHelper.IniReadValue(drarotroLog, "DRAROTRO", "Restart") == "1")

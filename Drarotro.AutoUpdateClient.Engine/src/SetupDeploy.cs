@@ -126,7 +126,7 @@ namespace Drarotro.AutoUpdateClient.Engine
         /// <summary>
         /// Copies the ISS template line by line: a &lt;TAG&gt; is replaced by the parameter value with
         /// that ParameterID, a TAG_PATH line becomes szDir=installDir when the folder is known, and a
-        /// tag with no value is removed (as 001's InstallationHelper.GenerateIss does).
+        /// tag with no value is removed (as Drarotro.Platform.WebInstaller.Core's InstallationHelper.GenerateIss does).
         /// </summary>
         private void GenerateAnswerFile(string issTemplate, string installDir, FamiliesList familiesList, string family, string line, string application)
         {
