@@ -405,8 +405,8 @@ namespace Drarotro.AutoUpdate.Engine
                 // types are never counted in either total.
                 DataRow[] rows = updatesDataTable.Select(
                     string.Format("SeverityType >= 2 AND ReleaseTypeID NOT IN ('{0}', '{1}')", 
-                        "6C4BB3B0-CA45-44B2-B79B-EC8A0207270C",
-                        "A877DC42-E7A3-4CD3-82D0-122614539073"));
+                        ReleaseTypeHelper.Announcement,
+                        ReleaseTypeHelper.Requisit));
                 // New updates
                 int nNewUpdates = 0;
 
@@ -454,8 +454,8 @@ namespace Drarotro.AutoUpdate.Engine
                 // optional updates
                 DataRow[] rowsOptional = updatesDataTable.Select(
                     string.Format("SeverityType = 1 AND ReleaseTypeID NOT IN ('{0}', '{1}')", 
-                    "6C4BB3B0-CA45-44B2-B79B-EC8A0207270C",
-                    "A877DC42-E7A3-4CD3-82D0-122614539073"));
+                    ReleaseTypeHelper.Announcement,
+                    ReleaseTypeHelper.Requisit));
 
                 int nOptionalUpdates = 0;
 

@@ -43,7 +43,7 @@ namespace Drarotro.AutoUpdate.Engine
             {
                 string PlatformProductID = mProductManager.GenerateKey(rowUpdate["Family"].ToString(), rowUpdate["Line"].ToString(), rowUpdate["Application"].ToString());
                 string UpdateDisplayName = " " + Convert.ToInt32(rowUpdate["Major"]).ToString("00") + "." + Convert.ToInt32(rowUpdate["Minor"]).ToString("0000") + "." + Convert.ToInt32(rowUpdate["Revision"]).ToString("0000");
-                if (rowUpdate["ReleaseTypeID"].ToString().Equals("A877DC42-E7A3-4CD3-82D0-122614539073", StringComparison.OrdinalIgnoreCase))
+                if (rowUpdate["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Requisit, StringComparison.OrdinalIgnoreCase))
                 {
                     UpdateDisplayName = string.Empty;
                 }
@@ -82,7 +82,7 @@ namespace Drarotro.AutoUpdate.Engine
 
                 mUpdatesList.WriteXml(mUpdateDBFile, XmlWriteMode.WriteSchema);
 
-                if (rowUpdate["ReleaseTypeID"].ToString().Equals("6C4BB3B0-CA45-44B2-B79B-EC8A0207270C", StringComparison.CurrentCultureIgnoreCase) == false)
+                if (rowUpdate["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Announcement, StringComparison.CurrentCultureIgnoreCase) == false)
                 {
                     if (OfflineMode)
                     {
@@ -169,7 +169,7 @@ namespace Drarotro.AutoUpdate.Engine
                 mUpdatesList.WriteXml(mUpdateDBFile, XmlWriteMode.WriteSchema);
 
                 // Announcement doesn't report installations.
-                if (OfflineMode == false && rowUpdate["ReleaseTypeID"].ToString().Equals("6C4BB3B0-CA45-44B2-B79B-EC8A0207270C", StringComparison.CurrentCultureIgnoreCase) == false)
+                if (OfflineMode == false && rowUpdate["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Announcement, StringComparison.CurrentCultureIgnoreCase) == false)
                 {
                     // Notify web service that the installation has finished.
                     mWebService.NotifyInstallationFinished(mAutoUpdateConfig.Licenses, InstId);
@@ -306,7 +306,7 @@ namespace Drarotro.AutoUpdate.Engine
             rowStatus["DeployError"] = ex.ToString();
             LogHandler.HandledError("Ixriren Deployment Center v3.0", Resources.RES_LOG_TITLE_Error_Deplying, new AutoUpdateEngineException(Resources.RES_LOG_MESSAGE_Error_Deploying_Update + ": " + rowStatus["PackageFile"].ToString(), ex), LogHandler.LogImportance.Medium);
             // Update ActivityHistory
-            if (rowUpdate["ReleaseTypeID"].ToString().Equals("6C4BB3B0-CA45-44B2-B79B-EC8A0207270C", StringComparison.CurrentCultureIgnoreCase) == false)
+            if (rowUpdate["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Announcement, StringComparison.CurrentCultureIgnoreCase) == false)
             {
                 mWebService.NotifyInstallationError(mAutoUpdateConfig.Licenses, sInstallationID, ex);
             }
@@ -324,7 +324,7 @@ namespace Drarotro.AutoUpdate.Engine
             var instTypes = new List<InstallTypeEnum>();
 
             // If it's platform, then return it as Network.
-            if (rowUpdate["ReleaseTypeID"].ToString().Equals("A877DC42-E7A3-4CD3-82D0-122614539073", StringComparison.OrdinalIgnoreCase))
+            if (rowUpdate["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Requisit, StringComparison.OrdinalIgnoreCase))
             {
                 DataRow[] depList = mUpdatesList.UpdateDependencies.Select(string.Format("DepFamily = '{0}' AND DepLine = 'Requisits' AND DepApplication = '{1}'", rowUpdate["Family"], rowUpdate["Application"]));
 
@@ -483,7 +483,7 @@ namespace Drarotro.AutoUpdate.Engine
         {
             lock (mUpdatesList)
             {
-                DataRow[] rows = mUpdatesList.Updates.Select("ProductID = '" + sProductID + "' AND ReleaseID = '" + sReleaseID + "' AND ReleaseTypeID = '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C'");
+                DataRow[] rows = mUpdatesList.Updates.Select("ProductID = '" + sProductID + "' AND ReleaseID = '" + sReleaseID + "' AND ReleaseTypeID = '" + ReleaseTypeHelper.Announcement + "'");
 
                 foreach (DataRow row in rows)
                 {
@@ -536,7 +536,7 @@ namespace Drarotro.AutoUpdate.Engine
                         if (Convert.ToInt32(rowUpdate["Status"]) == (int)UpdateStatus.DownloadComplete)
                         {
                             // Validates if it's a platform
-                            if (row["ReleaseTypeID"].ToString().Equals("A877DC42-E7A3-4CD3-82D0-122614539073", StringComparison.OrdinalIgnoreCase))
+                            if (row["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Requisit, StringComparison.OrdinalIgnoreCase))
                             {   // Then validate the status of its dependencies
                                 DataRow[] depList = mUpdatesList.UpdateDependencies.Select(string.Format("DepProductID = '{0}'", row["ProductID"].ToString()));
 
@@ -587,7 +587,7 @@ namespace Drarotro.AutoUpdate.Engine
                         }
                         else if (Convert.ToInt32(rowUpdate["Status"]) == (int)UpdateStatus.Waiting)
                         {
-                            if (row["ReleaseTypeID"].ToString().Equals("A877DC42-E7A3-4CD3-82D0-122614539073", StringComparison.OrdinalIgnoreCase))
+                            if (row["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Requisit, StringComparison.OrdinalIgnoreCase))
                             {
                                 // Check all the dependencies...
                                 DataRow[] depList = mUpdatesList.UpdateDependencies.Select(string.Format("DepProductID = '{0}'", row["ProductID"].ToString()));

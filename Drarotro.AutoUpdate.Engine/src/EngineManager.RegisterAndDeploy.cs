@@ -40,7 +40,7 @@ namespace Drarotro.AutoUpdate.Engine
                 {
                     foreach (DataRow statusRoww in mUpdatesList.UpdateStatus.Select())
                     {
-                        foreach (UpdatesDataBase.UpdatesRow updateRoww in mUpdatesList.Updates.Select(string.Format("ProductID = '{0}' AND ReleaseID = '{1}' AND NOT ReleaseTypeID = '{2}' ", statusRoww["ProductID"].ToString(), statusRoww["ReleaseID"].ToString(), "6C4BB3B0-CA45-44B2-B79B-EC8A0207270C", "A877DC42-E7A3-4CD3-82D0-122614539073")))
+                        foreach (UpdatesDataBase.UpdatesRow updateRoww in mUpdatesList.Updates.Select(string.Format("ProductID = '{0}' AND ReleaseID = '{1}' AND NOT ReleaseTypeID = '{2}' ", statusRoww["ProductID"].ToString(), statusRoww["ReleaseID"].ToString(), ReleaseTypeHelper.Announcement, ReleaseTypeHelper.Requisit)))
                         {
                             string key = mProductManager.GenerateKey(updateRoww["Family"].ToString(), updateRoww["Line"].ToString(), updateRoww["Application"].ToString());
                             if (mProductManager.CheckInstalledProductVersion(key, updateRoww["Major"].ToString(), updateRoww["Minor"].ToString(), updateRoww["Revision"].ToString()))
@@ -167,7 +167,7 @@ namespace Drarotro.AutoUpdate.Engine
                                         }
                                     }
 
-                                    if ((UserChoiceType)statusRoww["UserChoiceType"] == UserChoiceType.NotChoosed && updateRoww["ReleaseTypeID"].ToString().Equals("A877DC42-E7A3-4CD3-82D0-122614539073", StringComparison.OrdinalIgnoreCase))
+                                    if ((UserChoiceType)statusRoww["UserChoiceType"] == UserChoiceType.NotChoosed && updateRoww["ReleaseTypeID"].ToString().Equals(ReleaseTypeHelper.Requisit, StringComparison.OrdinalIgnoreCase))
                                     {
                                         IsNotified = true;
                                     }
@@ -326,7 +326,7 @@ namespace Drarotro.AutoUpdate.Engine
                 lock (this.mUpdatesList)
                 {
                     LogHandler.Trace("Ixriren Deployment Center v3.0", "EngineManager", Resources.RES_LOG_CheckingForUpdatesToDeploy, LogHandler.LogImportance.Normal);
-                    var releaseRows = mUpdatesList.Updates.Select("ReleaseTypeID = '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C'", "InstallOrder ASC, Revision ASC");
+                    var releaseRows = mUpdatesList.Updates.Select("ReleaseTypeID = '" + ReleaseTypeHelper.Announcement + "'", "InstallOrder ASC, Revision ASC");
 
                     //deploy announcements
                     foreach (UpdatesDataBase.UpdatesRow releaseRow in releaseRows)
@@ -343,11 +343,11 @@ namespace Drarotro.AutoUpdate.Engine
                     string filter = string.Empty;
                     if (blnServiceUpdate)
                     {
-                        filter = "ReleaseTypeID <> '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C' AND (Family = 'AWS300' OR PreApprovedUpdate)";
+                        filter = "ReleaseTypeID <> '" + ReleaseTypeHelper.Announcement + "' AND (Family = 'AWS300' OR PreApprovedUpdate)";
                     }
                     else
                     {
-                        filter = "ReleaseTypeID <> '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C'";
+                        filter = "ReleaseTypeID <> '" + ReleaseTypeHelper.Announcement + "'";
                     }
 
                     //deploy update rows

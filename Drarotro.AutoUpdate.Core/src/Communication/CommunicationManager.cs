@@ -313,7 +313,7 @@ namespace Drarotro.AutoUpdate.Core.Communication
 
 				// Rows of the release type given by this ID are left out here and are the only
 				// ones GetAnnoucements returns; newest release first.
-				return updateHistory.Update.Select("ReleaseTypeID <> '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C'", "ReleaseDate DESC");
+				return updateHistory.Update.Select("ReleaseTypeID <> '" + ReleaseTypeHelper.Announcement + "'", "ReleaseDate DESC");
 			}
 			catch (Exception)
 			{
@@ -340,7 +340,7 @@ namespace Drarotro.AutoUpdate.Core.Communication
                     RemoveDuplicateRows(ref updateHistory);
 				}
 
-                return updateHistory.Update.Select("ReleaseTypeID = '6C4BB3B0-CA45-44B2-B79B-EC8A0207270C'", "ReleaseDate DESC");
+                return updateHistory.Update.Select("ReleaseTypeID = '" + ReleaseTypeHelper.Announcement + "'", "ReleaseDate DESC");
             }
             catch (Exception)
             {
