@@ -57,7 +57,7 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// <summary>
         /// Determines whether the windows vista ou 7 (greater than)
         /// </summary>
-        /// <returns> true if the operating system is at least vista but not win 7</returns>
+        /// <returns> true if the operating system is Windows 7 or later</returns>
         [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
         public bool IsWindows7OrGreater()
         {
