@@ -162,7 +162,7 @@ namespace Drarotro.AutoUpdate.Engine.Requisit
                     rk.Close();
 
                     foreach (var installationProcedure in from installationProcedure in xmlDocument.Descendants("InstallationProcedure")
-                                                          let fileName = installationProcedure.Element("CommandLine").Value + @"\" + installationProcedure.Element("CommandLine").Value
+                                                          let fileName = installationProcedure.Element("CommandLine").Value
                                                           where !System.IO.File.Exists(thirdPartyPath + @"\" + fileName)
                                                           select installationProcedure)
                     {

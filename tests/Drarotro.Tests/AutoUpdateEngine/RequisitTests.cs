@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
 using Drarotro.AutoUpdate.Core.Communication;
+using Drarotro.AutoUpdate.Core.Configuration;
 using Drarotro.AutoUpdate.Engine.Deployment;
 using Drarotro.AutoUpdate.Engine.Entities;
+using Drarotro.AutoUpdate.Engine.Requisit;
+using Drarotro.Hesiod.Core.Registry;
 using Xunit;
 
 namespace Drarotro.Tests.AutoUpdateEngine
@@ -45,8 +49,23 @@ namespace Drarotro.Tests.AutoUpdateEngine
             Assert.False(fileSearch.ValidateDeploy());
         }
 
+        [Fact]
+        public void ValidateRequisitIsPublished_FindsAWorkstationRequisiteInTheServersThirdPartyFolder()
+        {
+            string thirdParty = Path.Combine(root, "SetupRede", "LE", "ThirdParty");
+            Directory.CreateDirectory(thirdParty);
+            File.WriteAllText(Path.Combine(thirdParty, "vc_redist.exe"), "");
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryProxy.PwsRegistryKeyPath))
+                key.SetValue("PRODUCTINSTALLDIR", root);
+            string file = Path.Combine(root, "WS.xml");
+            File.WriteAllText(file, "<Requisit InstallOnWorkstation=\"1\"><InstallationProcedure><CommandLine>vc_redist.exe</CommandLine></InstallationProcedure></Requisit>");
+
+            Assert.True(new RequisitValidator(file, new List<InstallTypeEnum> { InstallTypeEnum.Server }, false).ValidateRequisitIsPublished());
+        }
+
         public void Dispose()
         {
+            Registry.LocalMachine.DeleteSubKeyTree(RegistryProxy.PwsRegistryKeyPath, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\DrarotroTests", false);
             try { Directory.Delete(root, true); } catch (IOException) { }
         }
