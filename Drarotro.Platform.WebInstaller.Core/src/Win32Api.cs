@@ -73,8 +73,7 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// <returns>If net fx 3 was installed.</returns>
         public bool InstallDotNetFx3()
         {
-            // The result is always true, whatever dism returns.
-            bool returnValue = true;
+            bool returnValue;
 
             // Please note that 64bits machine requires that the command line is overridden from C:\Windows\system32 to C:\Windows\Sysnative
             // Therefore, Sysnative is declared as parte of the argument
@@ -98,6 +97,10 @@ namespace Drarotro.Platform.WebInstaller.Core
                 process.StandardOutput.ReadLine();
             }
 
+            process.WaitForExit();
+
+            // dism exits with 0 once the feature is enabled, or 3010 when that needs a restart.
+            returnValue = process.ExitCode == 0 || process.ExitCode == 3010;
             return returnValue;
         }
     }
