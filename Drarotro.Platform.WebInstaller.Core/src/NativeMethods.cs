@@ -7,6 +7,7 @@ namespace Drarotro.Platform.WebInstaller.Core
     using System.Runtime.InteropServices;
     using System.Security;
     using System.Security.Permissions;
+    using System.Text;
     using Microsoft.Win32.SafeHandles;
 
     /// <summary>
@@ -96,7 +97,7 @@ namespace Drarotro.Platform.WebInstaller.Core
         /// <returns>Returns the number of characters copied to the buffer, 
         /// not including the terminating null character.</returns>
         [DllImport("KERNEL32.DLL", EntryPoint = "GetPrivateProfileStringW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-        internal static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, string lpReturnValue, int nSize, string lpFilename);
+        internal static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpReturnValue, int nSize, string lpFilename);
 
         /// <summary>
         /// Creates the tool help32 snapshot.
