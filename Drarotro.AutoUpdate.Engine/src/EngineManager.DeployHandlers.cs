@@ -604,9 +604,9 @@ namespace Drarotro.AutoUpdate.Engine
                                         // Check if dependency was authorized (user selected or automatic mode)
                                         if ((Convert.ToInt32(depRow["UserChoiceType"]) == (int)UserChoiceType.Install) || (Convert.ToInt32(depRow["status"]) == (int)UpdateStatus.DownloadWaiting))
                                         {
-                                            // Set both status and user choice type to waiting download
+                                            // Set the status to waiting download and the user choice type to install
                                             rowUpdate["Status"] = UpdateStatus.DownloadWaiting;
-                                            rowUpdate["UserChoiceType"] = UpdateStatus.DownloadWaiting;
+                                            rowUpdate["UserChoiceType"] = UserChoiceType.Install;
                                         }
                                     }
                                 }
