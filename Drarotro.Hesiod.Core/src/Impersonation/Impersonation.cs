@@ -457,11 +457,11 @@ namespace Drarotro.Hesiod.Core.Impersonation
 
             // BeginImpersonateStoredUser sets BatchModeEnabled to false as a side effect.
             BeginImpersonateStoredUser();
-            // Uses the cached NEW_CREDENTIALS token. With that logon type the token's User is the
-            // caller, not the stored account.
-            WindowsIdentity IP = new WindowsIdentity(CurrentAccessToken);
-            SecurityIdentifier SignedInUser = IP.User;
-            Impersonated = SignedInUser.Translate(typeof(NTAccount));
+            // With the NEW_CREDENTIALS logon type the token's User is the caller, so the stored
+            // account is named from the stored credentials.
+            string pDomain, pPassword, pUser;
+            DecryptData(out pDomain, out pPassword, out pUser);
+            Impersonated = new NTAccount(pDomain, pUser);
             EndImpersonateStoredUser();
         }
 
